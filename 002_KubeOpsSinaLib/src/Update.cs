@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.IO;
+
+using Mivavia.Workspace;
+using Mivavia.Fio;
+using Mivavia.Project.BatchEngine;
+
+namespace KubeOps.SinaLib
+{
+    class Update
+    {
+        /// <summary>
+        /// Update information to KubeOps API Version v4.
+        /// </summary>
+        /// <param name="WorkspaceInfoPath">Path where the package.yaml lives.</param>
+        /// <param name="PackageTree">Tree Information from package.yaml.</param>
+        /// <param name="PluginPath">Absolut Path to the plugin root folder.</param>
+        /// <param name="SinaPath">Absolut Path to the sina root folder.</param>
+        /// <param name="ListFilestream">List of all required FileStreams.</param>
+        public void APIV4(
+            string WorkspaceInfoPath,
+            ITree PackageTree,
+            string PluginPath,
+            string SinaPath,
+            List<FileStream> ListFilestream,
+            string nameSpace,
+            string Deploymentname
+        )
+        {
+            var templateFileName = "package.yaml";
+            var updateFileName = "update.batch";
+            string absTemplateFilePath = WorkspaceInfoPath + "/" + templateFileName;
+            string absPathToUpdate = WorkspaceInfoPath + "/" + updateFileName;
+
+            // These options are given to the batch engine; the working path ends with "/" so it
+            // can be joined directly to file names.
+            Tree optionSpace = new Tree();
+            optionSpace.SetElement("abspluginpath", PluginPath);
+            string abs_workingpath = WorkspaceInfoPath+"/";
+            optionSpace.SetElement("absworkingpath", abs_workingpath);
+            optionSpace.SetElement("absconfigpath", SinaPath);
+            var abs_configfilepath = Path.Combine(SinaPath, "config.yaml");
+            optionSpace.SetElement("absconfigfilepath", abs_configfilepath);
+            optionSpace.SetElement("namespace", nameSpace);
+            // Only v4 packages are accepted; any other or missing apiversion stops the update
+            // before any batch step runs.
+            if (PackageTree.GetElement("apiversion") != "mivavia/kubeops/sina/package/v4")
+            {
+                throw new AppException(0, $"Cannot update package. Package needs apiversion: {"mivavia/kubeops/sina/package/v4"}. Package apiversion is {PackageTree.GetElement("apiversion")}.");
+            }
+            // The deployment name is required even though it is not put into the option tree
+            // passed to the batch run.
+            if(Deploymentname == null) {
+                throw new AppException(0, "Package cannot be updated because of missing required option --dname.");
+
+            }
+            // Workspace case with BatchFile
+            ITree updateStateement = PackageTree.GetSubTree("update.batchengine");
+            string updateStateementFile = updateStateement.GetElement("file");
+            var Manager = new Manager(WorkspaceInfoPath, true);
+
+            Action action = new Action(PluginPath, Manager, optionSpace);
+            // The batch file named in update.batchengine.file is opened relative to the workspace
+            // folder.
+            action.Run(File.OpenRead(WorkspaceInfoPath + "/" + updateStateementFile), ListFilestream, WorkspaceInfoPath);
+
+        }
+    }
+}
