@@ -39,13 +39,13 @@ namespace KubeOps.SinaLib
             var package_api_vorausetzung = "mivavia/kubeops/sina/package/v4";
             if (PackageTree.GetElement("apiversion") != package_api_vorausetzung)
             {
-                throw new AppException(AppException.ExceptionFlags.NONE,
+                throw new AppException(0,
                     String.Format("Cannot delete package. Package needs apiversion: {0}. Package apiversion is {1}.",
                      package_api_vorausetzung, PackageTree.GetElement("apiversion")));
             }
             if (Deploymentname == null)
             {
-                throw new AppException(AppException.ExceptionFlags.NONE, "Package cannot be deleted because of missing required option --dname.");
+                throw new AppException(0, "Package cannot be deleted because of missing required option --dname.");
             }
 
             ITree BatchEngineTree = PackageTree.GetSubTree("delete.batchengine");

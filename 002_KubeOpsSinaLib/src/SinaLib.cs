@@ -380,8 +380,9 @@ namespace KubeOps.SinaLib
         }
         
         /// <summary>
-        /// The result is logged only and the method always returns null. Sources whose apiversion
-        /// is not exactly "v2" are not checked and are reported as successful.
+        /// The result is logged only and the method always returns null. Only user packages
+        /// ("mivavia/kubeops/sina/user/v2", the sources that Build accepts) are checked; sources
+        /// with any other apiversion are reported as successful.
         /// </summary>
         public Mivavia.Fio.ITree Lint(string sourcePath)
         {
@@ -400,8 +401,8 @@ namespace KubeOps.SinaLib
             {
                 case ("v1"):
                     break;
-                // v2 analysis 
-                case ("v2"):
+                // user package v2 analysis
+                case ("mivavia/kubeops/sina/user/v2"):
 
                     if (packageTree.GetAllKeys().FirstOrDefault(s => s.Contains("installation.tasks")) != null)
                     {
@@ -741,7 +742,7 @@ namespace KubeOps.SinaLib
             // A. User does not give any parameter
             if (string.IsNullOrEmpty(sourcePath))
             {
-                returnTree.SetElement("install", "Package '" + sourcePath + "' does not exists.");
+                returnTree.SetElement("update", "Package '" + sourcePath + "' does not exists.");
                 workspace.Cleanup();
                 return returnTree;    
             }

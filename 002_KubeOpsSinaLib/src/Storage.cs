@@ -160,18 +160,8 @@ namespace KubeOps.SinaLib
 
         public bool ExistsDeploymentByDeploymentname(string deploymentname)
         {
-            // With an empty "data" there is no first key to split, so the count check comes first.
-            if(DeploymentFile.Tree.GetSubTree("data").Map.Count > 0) {
-                // Only the first key under "data" is compared, so this is true only when the
-                // requested deployment is the first stored one.
-                var deploymentname_exists = DeploymentFile.Tree.GetSubTree("data").GetAllKeys().FirstOrDefault().Split(".").First();
-                if(!deploymentname_exists.Equals(deploymentname)) {
-                    return false;
-                }
-                return true;
-            }
-            
-            return false;
+            // Each stored deployment is compared by the part of its keys before the first dot.
+            return DeploymentFile.Tree.GetSubTree("data").GetAllKeys().Any(s => s.Split(".").First().Equals(deploymentname));
         }
 
     }

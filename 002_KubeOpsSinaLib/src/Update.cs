@@ -4,6 +4,7 @@ using System.IO;
 using Mivavia.Workspace;
 using Mivavia.Fio;
 using Mivavia.Project.BatchEngine;
+using File = System.IO.File;
 
 namespace KubeOps.SinaLib
 {

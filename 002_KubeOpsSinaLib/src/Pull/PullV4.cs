@@ -371,9 +371,9 @@ namespace KubeOps.SinaLib.Pull
         {
           ITree files = ifile.Tree.GetSubTree("includes.files");
           //instead we get the keys thus properties, in this case the image
-          IList<string> allkeys = files.GetAllKeys();
+          IList<string> fileKeys = files.GetAllKeys();
           Dictionary<string, string> dirs = new Dictionary<string, string>();
-          foreach (var component in allkeys)
+          foreach (var component in fileKeys)
           {
             string dir = files.GetElement(component);
             Log.Debug1("pull", "File to compress " + dir);

@@ -3,7 +3,6 @@ using Mivavia.Fio;
 using Mivavia.Taskrunner.Plugin.V1;
 using System.IO;
 using System.Collections.Generic;
-using KubeOps.SinaLib.Args;
 
 namespace KubeOps.Plugin
 {

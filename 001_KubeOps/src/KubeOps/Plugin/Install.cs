@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using KubeOps.SinaLib;
-using KubeOps.SinaLib.Args;
 using Mivavia.Fio;
 using Mivavia.Logging;
 

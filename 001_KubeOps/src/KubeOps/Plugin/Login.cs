@@ -1,7 +1,6 @@
 using KubeOps.SinaLib;
 using Mivavia.Taskrunner.Plugin.V1;
 using Mivavia.Fio;
-using KubeOps.SinaLib.Args;
 using System;
 
 namespace KubeOps.Plugin

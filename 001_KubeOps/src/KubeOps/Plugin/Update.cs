@@ -3,7 +3,6 @@ using Mivavia.Taskrunner.Plugin.V1;
 using System.IO;
 using System.Collections.Generic;
 using System;
-using KubeOps.SinaLib.Args;
 using Mivavia.Fio;
 
 namespace KubeOps.Plugin

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.CommandLine;
 using System.IO;
 using KubeOps.SinaLib;
 using Mivavia.Fio;
 using Mivavia.Logging;
+using File = System.IO.File;
 
 namespace Mivavia.Sina.Cmd
 {

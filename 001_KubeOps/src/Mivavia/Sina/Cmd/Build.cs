@@ -5,6 +5,7 @@ using System.IO;
 using KubeOps.SinaLib;
 using Mivavia.Fio;
 using Mivavia.Logging;
+using File = System.IO.File;
 
 namespace Mivavia.Sina.Cmd
 {
