@@ -109,11 +109,7 @@ namespace Mivavia.Fio
         /// </summary>
         public IList<object> GetList(string key)
         {
-            if (Find(key) is not JArray list)
-            {
-                throw new KeyNotFoundException("List " + key + " not found.");
-            }
-            return list.Select(item => item is JValue value ? value.Value : (object) item.DeepClone()).ToList();
+            return FindList(key).Select(item => item is JValue value ? value.Value : (object) item.DeepClone()).ToList();
         }
 
         public void SetList(string key, IList<object> list)
@@ -126,12 +122,8 @@ namespace Mivavia.Fio
         /// </summary>
         public Dictionary<int, ITree> GetSubTreeList(string key)
         {
-            if (Find(key) is not JArray list)
-            {
-                throw new KeyNotFoundException("List " + key + " not found.");
-            }
             var trees = new Dictionary<int, ITree>();
-            foreach (JToken item in list)
+            foreach (JToken item in FindList(key))
             {
                 if (item is not JObject map)
                 {
@@ -180,6 +172,11 @@ namespace Mivavia.Fio
                 }
             }
             return current;
+        }
+
+        private JArray FindList(string key)
+        {
+            return Find(key) as JArray ?? throw new KeyNotFoundException("List " + key + " not found.");
         }
 
         private static JToken ToToken(object value)
