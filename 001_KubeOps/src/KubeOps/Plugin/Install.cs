@@ -87,7 +87,7 @@ namespace KubeOps.Plugin
 
             try
             {
-                response = lib.Install(sourcePath, sourceRegistry, V1.DynamicListToStringArray(values),
+                response = lib.Install(sourcePath, sourceRegistry, DynamicListToStringArray(values),
                                                     isLocal, userHub, deploymentName, namespaceName);
 
                 // The result text is read under "install"; if absent or not a string, the catch
@@ -97,6 +97,26 @@ namespace KubeOps.Plugin
             catch (Exception e) { sandbox.GetLoggingManager().Error("default", e.Message, false); return false; }
 
             return true;
+        }
+
+        /// <summary>
+        /// Converts each element with its runtime ToString through dynamic dispatch; an empty list
+        /// gives an empty array. Any exception, such as a null element or null list, makes it
+        /// return null, which the library then receives as values.
+        /// </summary>
+        private string[] DynamicListToStringArray(IList<Object> list)
+        {
+            try
+            {
+                string[] _result = new string[list.Count];
+                int _pos = 0;
+
+                foreach (dynamic _curr in list)
+                    _result[_pos++] = _curr.ToString();
+
+                return _result;
+            }
+            catch (Exception) { return null; }
         }
     }
 }

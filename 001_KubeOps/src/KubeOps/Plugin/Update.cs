@@ -71,7 +71,7 @@ namespace KubeOps.Plugin
 
             try
             {
-                ITree response = lib.Update(sourcePath, sourceRegistry, V1.DynamicListToStringArray(values),
+                ITree response = lib.Update(sourcePath, sourceRegistry, DynamicListToStringArray(values),
                                             isLocal, userHub, deploymentName, namespaceName);
 
                 // Expects the message under "update"; a missing key or non-string value is logged
@@ -81,6 +81,25 @@ namespace KubeOps.Plugin
             catch (System.Exception e) { sandbox.GetLoggingManager().Error("default", e.Message, false); return false; }
 
             return true;
+        }
+
+        /// <summary>
+        /// Same conversion as in Install: empty list gives an empty array, any failure returns
+        /// null.
+        /// </summary>
+        private string[] DynamicListToStringArray(IList<Object> list)
+        {
+            try
+            {
+                string[] _result = new string[list.Count];
+                int _pos = 0;
+
+                foreach (dynamic _curr in list)
+                    _result[_pos++] = _curr.ToString();
+
+                return _result;
+            }
+            catch (Exception) { return null; }
         }
     }
 }
