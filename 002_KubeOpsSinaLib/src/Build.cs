@@ -71,7 +71,7 @@ namespace KubeOps.SinaLib
             {
                // The logo must be readable and at least eight bytes long; anything shorter or with
                // another signature aborts the whole build with an error in the output tree.
-               using (FileStream masterImage = new FileStream(documentation, FileMode.Open))
+               using (FileStream masterImage = new FileStream(documentation, FileMode.Open, FileAccess.Read))
                {
                   // https://www.hackthis.co.uk/articles/how-to-check-if-an-image-is-a-png-file
                   // Read first 8 bytes (file header)                  
@@ -137,15 +137,13 @@ namespace KubeOps.SinaLib
                ITree include = packageYaml.Tree.GetSubTree("includes.containers");
                IList<string> keys = include.GetAllKeys();
                IList<string> subKeys = new List<string>();
-               // Keys come back flattened as "name.image", "name.tag", so stepping by two takes
-               // one key per container and the first segment is its name. This assumes each
-               // container entry has exactly two leaves in that order; a third leaf would shift
-               // every later pick.
-               for (int i = 0; i < keys.Count; i = i + 2)
+               // Keys come back flattened as "name.image", "name.tag", so the first segment of
+               // each key is its container's name, taken once however many leaves it has.
+               for (int i = 0; i < keys.Count; i = i + 1)
                {
                   string[] split = keys[i].Split('.');
                   string element = split[0];
-                  subKeys.Add(element);
+                  if (!subKeys.Contains(element)) subKeys.Add(element);
                }
 
                foreach (string s in subKeys)
@@ -227,7 +225,7 @@ namespace KubeOps.SinaLib
          }
 
          //installation
-         if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("installation")) == null)
+         if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "installation") == null)
          {
             Log.Debug1("sina", "Property 'installation' does not exist.", false);
          }
@@ -330,9 +328,8 @@ namespace KubeOps.SinaLib
 
             file.Writer.Write(workspaceInfo.Path + "/batch.yaml", batchInstall);
 
-            // The stream is closed only on the success path; when the build throws, the method
-            // returns with the file still open.
-            FileStream fileSource = System.IO.File.OpenRead(workspaceInfo.Path + "/batch.yaml");
+            // The stream is closed on the success path, and disposed when the build throws.
+            using FileStream fileSource = System.IO.File.OpenRead(workspaceInfo.Path + "/batch.yaml");
 
             try
             {
@@ -354,7 +351,7 @@ namespace KubeOps.SinaLib
          }
 
          //update
-         if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("update")) == null)
+         if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "update") == null)
          {
             Log.Debug1("sina", "Property 'update' does not exist.", false);
          }
@@ -449,7 +446,7 @@ namespace KubeOps.SinaLib
 
             file.Writer.Write(workspaceInfo.Path + "/batch.yaml", batchUpdate);
 
-            FileStream fileSource = System.IO.File.OpenRead(workspaceInfo.Path + "/batch.yaml");
+            using FileStream fileSource = System.IO.File.OpenRead(workspaceInfo.Path + "/batch.yaml");
 
             try
             {
@@ -468,7 +465,7 @@ namespace KubeOps.SinaLib
          }
 
          //delete
-         if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("delete")) == null)
+         if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "delete") == null)
          {
             Log.Debug1("sina", "Property 'delete' does not exist.", false);
          }
@@ -562,7 +559,7 @@ namespace KubeOps.SinaLib
 
             file.Writer.Write(workspaceInfo.Path + "/batch.yaml", batchDelete);
 
-            FileStream fileSource = System.IO.File.OpenRead(workspaceInfo.Path + "/batch.yaml");
+            using FileStream fileSource = System.IO.File.OpenRead(workspaceInfo.Path + "/batch.yaml");
 
             try
             {
@@ -609,6 +606,7 @@ namespace KubeOps.SinaLib
                string target = info.Path + Path.DirectorySeparatorChar + files.GetElement(key);
                if (File.Exists(source))
                {
+                  Directory.CreateDirectory(Path.GetDirectoryName(target));
                   // File.Copy without overwrite throws if two keys name the same file.
                   File.Copy(source, target);   // copy files to the workspace             
                }
@@ -629,8 +627,6 @@ namespace KubeOps.SinaLib
             foreach (string key in keys)
             {  
                string index = files.GetElement(key);
-               // Dictionary.Add throws on a duplicate archive name, for example when docs or logo
-               // is also listed under includes.files.
                tgzfiles.Add(index, info.Path + Path.DirectorySeparatorChar + index); // add files to the tgz file
             }
 
@@ -638,18 +634,19 @@ namespace KubeOps.SinaLib
             if (package.GetAllKeys().FirstOrDefault(s => s.Contains("docs")) != null)
             {
                string index = package.GetElement("docs");
-               tgzfiles.Add(index, info.Path + Path.DirectorySeparatorChar + index); // add file to the tgz file
+               // Docs or a logo also listed under includes.files keep their one archive entry.
+               tgzfiles[index] = info.Path + Path.DirectorySeparatorChar + index; // add file to the tgz file
                string sourceDoc = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + index;
                // The docs path recorded earlier was checked with File.Exists against the working
                // directory, which matches the source used here only for relative paths.
-               File.Copy(sourceDoc, info.Path + Path.DirectorySeparatorChar + index);
+               File.Copy(sourceDoc, info.Path + Path.DirectorySeparatorChar + index, true);
             }
             if (package.GetAllKeys().FirstOrDefault(s => s.Contains("logo")) != null && logoIsPng == true)
             {
                string index = package.GetElement("logo");
-               tgzfiles.Add(index, info.Path + Path.DirectorySeparatorChar + index); // add file to the tgz file
+               tgzfiles[index] = info.Path + Path.DirectorySeparatorChar + index; // add file to the tgz file
                string sourceLogo = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + index;
-               File.Copy(sourceLogo, info.Path + Path.DirectorySeparatorChar + index);
+               File.Copy(sourceLogo, info.Path + Path.DirectorySeparatorChar + index, true);
             }
 
             // The archive is built only when includes.files exists; since package.yaml is always

@@ -166,16 +166,17 @@ namespace KubeOps.SinaLib
             }
 
             Mivavia.Fio.ITree packageYaml = FileValidator.Validate(File.OpenRead(GzTarExtract.Path + "/package.yaml"));
-            // Any key containing "delete" counts as a delete section, so nested keys qualify too.
-            if (packageYaml.GetAllKeys().FirstOrDefault(s => s.Contains("delete")) == null)
+            // Only a top-level "delete" key counts as a delete section, not a nested key such as a
+            // file named after it.
+            if (packageYaml.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "delete") == null)
             {
                 packageStream.Close();
                 workspace.Cleanup();
                 throw new AppException(1000, "Error on deleting package. There is no delete-section for this package.");
             }
             
-            // Every values file must exist. The first missing one aborts the command; streams
-            // already opened for earlier files are not closed on this path.
+            // Every values file must exist. The first missing one aborts the command after the
+            // streams already opened for earlier files are closed.
             List<FileStream> userValuesStreams = new List<FileStream>();
             if (valuesFiles != null && valuesFiles.Length != 0)
             {
@@ -187,6 +188,7 @@ namespace KubeOps.SinaLib
                     }
                     else
                     {
+                        userValuesStreams.ForEach(stream => stream.Close());
                         packageStream.Close();
                         workspace.Cleanup();
                         throw new AppException(1000, String.Format("{0} not found", value));
@@ -195,8 +197,8 @@ namespace KubeOps.SinaLib
 
             }
 
-            // The finally block releases the package stream and workspace whether or not the
-            // deletion succeeds.
+            // The finally block releases the package and values streams and the workspace whether
+            // or not the deletion succeeds.
             try
             {
                 // Start package deletion
@@ -207,6 +209,7 @@ namespace KubeOps.SinaLib
             finally
             {
                 //remove Workspace to free resources.
+                userValuesStreams.ForEach(stream => stream.Close());
                 packageStream.Close();
                 workspace.Cleanup();
             }
@@ -280,9 +283,9 @@ namespace KubeOps.SinaLib
             Mivavia.Workspace.Info GzTarExtract;
             try
             {
-                // Extraction uses the shared Workspace field created in SetConfig, not the local
-                // workspace whose cache holds the pulled file, so both are cleaned up on failure.
-                GzTarExtract = Workspace.CreateAndExtractTgz("install", packageStream);
+                // Extraction uses the local workspace whose cache holds the pulled file, so every
+                // path out of Install cleans both up.
+                GzTarExtract = workspace.CreateAndExtractTgz("install", packageStream);
             }
             catch (Exception)
             {
@@ -292,7 +295,7 @@ namespace KubeOps.SinaLib
             }
 
             Mivavia.Fio.ITree packageYaml = FileValidator.Validate(File.OpenRead(GzTarExtract.Path + "/package.yaml"));
-            if (packageYaml.GetAllKeys().FirstOrDefault(s => s.Contains("installation")) == null)
+            if (packageYaml.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "installation") == null)
             {
                 packageStream.Close();
                 workspace.Cleanup();
@@ -310,6 +313,7 @@ namespace KubeOps.SinaLib
                     }
                     else
                     {
+                        userValuesStreams.ForEach(stream => stream.Close());
                         packageStream.Close();
                         workspace.Cleanup();
                         throw new AppException(1000, String.Format("{0} not found", valueFile));
@@ -370,9 +374,11 @@ namespace KubeOps.SinaLib
             }
             finally
             {
+                userValuesStreams.ForEach(stream => stream.Close());
                 packageStream.Close();
                 // remove Workspace to free resources.
                 Workspace.Cleanup();
+                workspace.Cleanup();
             }
 
             returnTree.SetElement("install", "Installation successful");
@@ -677,6 +683,10 @@ namespace KubeOps.SinaLib
                 Log.Error("push", e.Message, false);
                 throw;
             }
+            finally
+            {
+                Workspace.Cleanup();
+            }
 
             Mivavia.Fio.ITree returnTree = new Mivavia.Fio.Tree();
             returnTree.SetElement("push", "successful");
@@ -781,7 +791,7 @@ namespace KubeOps.SinaLib
             Mivavia.Workspace.Info GzTarExtract;
             try
             {
-                GzTarExtract = Workspace.CreateAndExtractTgz("update", packageStream);
+                GzTarExtract = workspace.CreateAndExtractTgz("update", packageStream);
             }
             catch (Exception)
             {
@@ -793,7 +803,7 @@ namespace KubeOps.SinaLib
             Mivavia.Fio.ITree packageYaml = FileValidator.Validate(File.OpenRead(GzTarExtract.Path + "/package.yaml"));
             // Update needs an "installation" key, not an "update" key, even though the error
             // message speaks of an update section.
-            if (packageYaml.GetAllKeys().FirstOrDefault(s => s.Contains("installation")) == null)
+            if (packageYaml.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "installation") == null)
             {
                 packageStream.Close();
                 workspace.Cleanup();
@@ -811,6 +821,7 @@ namespace KubeOps.SinaLib
                     }
                     else
                     {
+                        userValuesStreams.ForEach(stream => stream.Close());
                         packageStream.Close();
                         workspace.Cleanup();
                         throw new AppException(1000, String.Format("{0} not found", valuesFile));
@@ -829,13 +840,11 @@ namespace KubeOps.SinaLib
             string packagename = (string)packageYaml.GetElement("name") + ":" + (string)packageYaml.GetElement("version");
             string deploymentpath = Path.Combine(hubpath, packagename);
 
-            // The result is unused: an empty deploymentName still reaches the updater and storage
-            // as given, and a name that already exists makes this call throw before the update
-            // runs.
-            var ns = ValidateOrGenerateStorageNamespace(deploymentName);
-
             try
             {
+                // Only a saved deployment can be updated: an unknown or empty name throws here,
+                // before the update runs.
+                new Storage(SinaPath).GetDeploymentByDeploymentname(deploymentName);
                 KubeOps.SinaLib.Update update = new KubeOps.SinaLib.Update();
                 update.APIV4(GzTarExtract.Path, packageYaml, PluginPath, SinaPath,
                     userValuesStreams, nameSpace, deploymentName);
@@ -846,6 +855,7 @@ namespace KubeOps.SinaLib
             }
             finally
             {
+                userValuesStreams.ForEach(stream => stream.Close());
                 packageStream.Close();
                 workspace.Cleanup();
             }
@@ -902,9 +912,8 @@ namespace KubeOps.SinaLib
 
         private string ValidateOrGenerateStorageNamespace(string deploymentname)
         {
-            // This storage is rooted at RootPath, while SaveDeployment and List use SinaPath, so
-            // the uniqueness check and the saved record may be looked up in different places.
-            Storage storage = new Storage(RootPath);
+            // The same storage as SaveDeployment and List use.
+            Storage storage = new Storage(SinaPath);
             var generatename = false;
 
             // A null, empty or whitespace-only name triggers generation, and generated names skip

@@ -50,9 +50,9 @@ namespace KubeOps.SinaLib
         }
         public bool UpdateDeployment(string deploymentname, string packagename, string isPublic)
         {
-            // Matching uses Contains on every key, so a name that is a substring of any key (for
-            // example "data" or "pack") counts as present.
-            var deployment_exists = DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.Contains(deploymentname));
+            // Only keys under data.<deploymentname> count, so a name that was never saved is not
+            // present.
+            var deployment_exists = DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + "."));
             if(deployment_exists == null){
                 return false;
             } else {
@@ -106,9 +106,8 @@ namespace KubeOps.SinaLib
 
         public StorageDataMapper GetDeploymentByDeploymentname(string deploymentname)
         {
-            // Same substring check as in UpdateDeployment; a name that only partly matches passes
-            // and then reads missing elements.
-            if(DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.Contains(deploymentname)) == null) {
+            // Same check as in UpdateDeployment; a name that only partly matches a key is not found.
+            if(DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + ".")) == null) {
                 throw new Exception("Deployment Key \"" + deploymentname + "\" in deployment.yaml not found.");
             }
             var deploymentDataSubtree = DeploymentFile.Tree.GetSubTree("data."+deploymentname);

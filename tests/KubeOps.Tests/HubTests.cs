@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace KubeOps.Tests
@@ -58,6 +59,48 @@ namespace KubeOps.Tests
             string output = sandbox.Run("sina.dll", stubs + ":" + dotnetFolder, "push", "--hub", "public").Output;
             Assert.Contains("outputTag: podman tag docker.io/library/nginx:1.25 localhost:5000/public/demo/docker.io/library/nginx:1.25", output);
             Assert.Contains("Push successful", output);
+        }
+
+        [Fact]
+        public void Push_of_a_v3_package_without_containers_stores_it()
+        {
+            using var sandbox = new Sandbox();
+            Sandbox.Pack(Path.Combine(sandbox.Work, "package.sina"), ("package.yaml",
+                "apiversion: mivavia/kubeops/sina/package/v3\nname: old\nversion: 0.1.0\nincludes:\n  files:\n    package: package.yaml\n"));
+            sandbox.Sina("login", "-u", "demo", "-p", "demo-password");
+            Assert.Contains("Push successful", sandbox.Sina("push", "--hub", "public").Output);
+            Assert.True(File.Exists(Path.Combine(sandbox.Hub, "public", "demo", "old_0.1.0.sina")));
+        }
+
+        [Fact]
+        [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+        public void Install_of_a_hub_package_stops_when_podman_fails()
+        {
+            using var sandbox = new Sandbox();
+            sandbox.Sina("create");
+            sandbox.Write("package.yaml", File.ReadAllText(Path.Combine(sandbox.Work, "package.yaml"))
+                .Replace("    template: template.yaml\n", "    template: template.yaml\n  containers:\n    nginx:\n      image: nginx\n      tag: \"1.25\"\n"));
+            sandbox.BuildPackage();
+            sandbox.Sina("login", "-u", "demo", "-p", "demo-password");
+            string dotnetFolder = Path.GetDirectoryName(Environment.ProcessPath);
+            sandbox.Run("sina.dll", Path.Combine(Sandbox.RepositoryFolder, "stubs", "bin") + ":" + dotnetFolder, "push", "--hub", "public");
+            foreach (string apiversion in new[] { "mivavia/kubeops/sina/package/v3", "mivavia/sina/package/v2" })
+            {
+                Sandbox.Pack(Path.Combine(sandbox.Hub, "public", "demo", "v" + apiversion.Last() + "_0.1.0.sina"), ("package.yaml",
+                    "apiversion: " + apiversion + "\nname: v" + apiversion.Last() + "\nversion: 0.1.0\nincludes:\n  files:\n    package: package.yaml\n" +
+                    "  containers:\n    nginx:\n      image: nginx\n      tag: \"1.25\"\n"));
+            }
+            string failingBin = Path.Combine(sandbox.Folder, "bin");
+            Directory.CreateDirectory(failingBin);
+            File.WriteAllText(Path.Combine(failingBin, "podman"), "#!/bin/sh\n[ \"$1\" = --version ] && exit 0\necho \"registry not reachable\" >&2\nexit 125\n");
+            File.SetUnixFileMode(Path.Combine(failingBin, "podman"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            foreach (string package in new[] { "demo/example:0.1.0", "demo/v3:0.1.0", "demo/v2:0.1.0" })
+            {
+                string output = sandbox.Run("sina.dll", failingBin + ":" + dotnetFolder, "install", package, "--hub", "public", "--dname", "web").Output;
+                Assert.Contains("registry not reachable", output);
+                Assert.DoesNotContain("Installation successful", output);
+            }
+            Assert.DoesNotContain("web", sandbox.Sina("list").Output);
         }
 
         [Fact]

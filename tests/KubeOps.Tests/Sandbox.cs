@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Formats.Tar;
 using System.IO;
+using System.IO.Compression;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -83,6 +86,28 @@ namespace KubeOps.Tests
         }
 
         public void Write(string name, string text) => File.WriteAllText(Path.Combine(Work, name), text);
+
+        /// <summary>
+        /// Writes a package file by hand: a gzip tar with one entry a pair of name and text.
+        /// </summary>
+        public static void Pack(string target, params (string Name, string Text)[] files)
+        {
+            using var tar = new TarWriter(new GZipStream(File.Create(target), CompressionLevel.Optimal));
+            foreach ((string name, string text) in files)
+                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+
+        /// <summary>
+        /// The text of an entry of a package file, or null when it holds no such entry.
+        /// </summary>
+        public static string ReadFromPackage(string package, string name)
+        {
+            using var tar = new TarReader(new GZipStream(File.OpenRead(package), CompressionMode.Decompress));
+            for (TarEntry entry = tar.GetNextEntry(); entry != null; entry = tar.GetNextEntry())
+                if (entry.Name == name)
+                    return new StreamReader(entry.DataStream).ReadToEnd();
+            return null;
+        }
 
         public void Dispose()
         {

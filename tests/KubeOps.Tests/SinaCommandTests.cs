@@ -48,7 +48,7 @@ namespace KubeOps.Tests
             sandbox.BuildPackage();
             sandbox.Sina("install", "-p", "package.sina", "--dname", "web");
             sandbox.Sina("install", "-p", "package.sina", "--dname", "shop");
-            Assert.Contains("Deployment already exists.", sandbox.Sina("install", "-p", "package.sina", "--dname", "shop").Output);
+            Assert.Contains("Deployment name shop already exists.", sandbox.Sina("install", "-p", "package.sina", "--dname", "shop").Output);
         }
 
         [Fact]
@@ -71,6 +71,16 @@ namespace KubeOps.Tests
             Assert.Contains("update: task 1 apply in namespace default", output);
             Assert.Contains("Update successful", output);
             Assert.Contains("local/example:0.2.0", sandbox.Sina("list").Output);
+        }
+
+        [Fact]
+        public void Update_refuses_a_deployment_that_was_never_installed()
+        {
+            using var sandbox = new Sandbox();
+            sandbox.BuildPackage();
+            sandbox.Sina("install", "-p", "package.sina", "--dname", "web");
+            Assert.Contains("Deployment Key \"we\" in deployment.yaml not found.", sandbox.Sina("update", "-p", "package.sina", "--dname", "we").Output);
+            Assert.DoesNotContain("| we ", sandbox.Sina("list").Output);
         }
 
         [Fact]
@@ -123,6 +133,24 @@ namespace KubeOps.Tests
             Assert.Contains("Package contains a logo wich isn't a valid PNG file.", sandbox.Sina("build").Output);
             sandbox.Write("package.yaml", package.Replace("template: template.yaml", "template: missing.yaml"));
             Assert.Contains("File missing.yaml not found.", sandbox.Sina("build").Output);
+        }
+
+        [Fact]
+        public void Build_packs_every_container_files_in_subfolders_and_docs_also_listed_as_file()
+        {
+            using var sandbox = new Sandbox();
+            sandbox.Sina("create");
+            Directory.CreateDirectory(Path.Combine(sandbox.Work, "templates"));
+            File.Move(Path.Combine(sandbox.Work, "template.yaml"), Path.Combine(sandbox.Work, "templates", "template.yaml"));
+            sandbox.Write("docs.md", "# example");
+            sandbox.Write("package.yaml", "docs: docs.md\n" + File.ReadAllText(Path.Combine(sandbox.Work, "package.yaml")).Replace(
+                "    template: template.yaml\n",
+                "    template: templates/template.yaml\n    docs: docs.md\n  containers:\n    web:\n      image: nginx\n    cache:\n      image: redis\n"));
+            sandbox.BuildPackage();
+            string package = Path.Combine(sandbox.Work, "package.sina");
+            Assert.Contains("image: docker.io/library/redis", Sandbox.ReadFromPackage(package, "package.yaml"));
+            Assert.Contains("greeting: hello", Sandbox.ReadFromPackage(package, "templates/template.yaml"));
+            Assert.Equal("# example", Sandbox.ReadFromPackage(package, "docs.md"));
         }
 
         [Fact]

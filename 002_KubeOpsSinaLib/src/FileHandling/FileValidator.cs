@@ -7,7 +7,8 @@ namespace KubeOps.SinaLib.FileHandling
     public class FileValidator
     {
         /// <summary>
-        /// Reads the YAML of the stream; a stream that holds no YAML mapping throws an AppException.
+        /// Reads the YAML of the stream and closes it; a stream that holds no YAML mapping throws an
+        /// AppException.
         /// </summary>
         public static ITree Validate(Stream stream)
         {
@@ -19,6 +20,10 @@ namespace KubeOps.SinaLib.FileHandling
             catch (Exception e)
             {
                 throw new AppException(1000, "File is no valid YAML mapping: " + e.Message, e);
+            }
+            finally
+            {
+                stream.Close();
             }
             return file.Tree;
         }

@@ -13,7 +13,7 @@ namespace KubeOps.SinaLib.Pull
 
         public void Run(string tgzPath, Mivavia.Workspace.Manager workspaceManager, bool housekeeping, string pluginPath, string registry, bool retag)
         {
-            var fileStream = System.IO.File.OpenRead(tgzPath);
+            using var fileStream = System.IO.File.OpenRead(tgzPath);
             var workspaceInfo = workspaceManager.CreateAndExtractTgz("package", fileStream);
             IFile pkgFile = new Mivavia.Fio.File();
             pkgFile.Reader.Read(workspaceInfo.Path + "/package.yaml", "yaml");

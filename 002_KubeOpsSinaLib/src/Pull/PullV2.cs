@@ -41,11 +41,11 @@ namespace KubeOps.SinaLib.Pull
                 IList<string> allKeys = tree.GetAllKeys();
                 IList<string> keys = new List<string>();
                 PodmanManager podmanManager = new PodmanManager();
-                for (int i = 0; i < allKeys.Count; i += 2)
+                for (int i = 0; i < allKeys.Count; i++)
                 {
                     string[] keyPieces = allKeys[i].Split('.');
                     string container = keyPieces[0];
-                    keys.Add(container);
+                    if (!keys.Contains(container)) keys.Add(container);
                 }
                 foreach (string keyOfContainer in keys)
                 {
@@ -64,7 +64,7 @@ namespace KubeOps.SinaLib.Pull
                         {
                             string output0 = "pull " + imageString + ":" + tagString;
                             Log.Debug1("sina", output0);
-                            string output1 = podmanManager.RunProcessString("podman", @"pull " + imageString + ":" + tagString + " --tls-verify=false");
+                            string output1 = podmanManager.RunProcessString("podman", @"pull " + imageString + ":" + tagString);
                             Log.Debug1("sina", output1);
                             string output2 = "tag " + imageString + ":" + tagString + " " + rewriteString + ":" + tagString;
                             Log.Debug1("sina", output2);
@@ -72,14 +72,14 @@ namespace KubeOps.SinaLib.Pull
                             Log.Debug1("sina", output3);
                             string output4 = "push " + rewriteString + ":" + tagString;
                             Log.Debug1("sina", output4);
-                            string output5 = podmanManager.RunProcessString("podman", @"push " + rewriteString + ":" + tagString + " --tls-verify=false");
+                            string output5 = podmanManager.RunProcessString("podman", @"push " + rewriteString + ":" + tagString);
 
                             Log.Debug1("sina", output5);
                         }
                         catch (Exception e)
                         {
                             Log.Debug1("pull", "Podman response: " + e.Message);
-                            return;
+                            throw new AppException(0, e.Message);
                         }
                     }
                     else

@@ -40,15 +40,18 @@ namespace KubeOps.SinaLib.Pull
 
       // The installation batch must exist; OpenRead throws if it is missing, while update and
       // delete batches are optional.
-      iWorkspaceInfo = wsManager.CreateAndExtractTgz("installbatch", System.IO.File.OpenRead(installSource));
+      using (FileStream installStream = System.IO.File.OpenRead(installSource))
+        iWorkspaceInfo = wsManager.CreateAndExtractTgz("installbatch", installStream);
       if (System.IO.File.Exists(updateSource))
       {
-        uWorkspaceInfo = wsManager.CreateAndExtractTgz("updateBatch", System.IO.File.OpenRead(updateSource));
+        using FileStream updateStream = System.IO.File.OpenRead(updateSource);
+        uWorkspaceInfo = wsManager.CreateAndExtractTgz("updateBatch", updateStream);
       }
 
       if (System.IO.File.Exists(deleteSource))
       {
-        dWorkspaceInfo = wsManager.CreateAndExtractTgz("deleteBatch", System.IO.File.OpenRead(deleteSource));
+        using FileStream deleteStream = System.IO.File.OpenRead(deleteSource);
+        dWorkspaceInfo = wsManager.CreateAndExtractTgz("deleteBatch", deleteStream);
       }
 
       /**********************************************************************/
@@ -78,15 +81,14 @@ namespace KubeOps.SinaLib.Pull
           //instead we get the keys thus properties, in this case the image
           IList<string> allkeys = containers.GetAllKeys();
           IList<string> allimages = new List<string>();
-          // Keys come in pairs per component (image and tag), so every second key is read and its
-          // first dotted segment taken as the component name; an odd or differently ordered key
-          // set would yield wrong names.
-          for (int i = 0; i < allkeys.Count; i = i + 2)
+          // Each key's first dotted segment is its component's name, taken once however many
+          // leaves (image, tag, ...) the component has.
+          for (int i = 0; i < allkeys.Count; i = i + 1)
           {
             string s = allkeys[i];
             string[] words = s.Split('.');
             string name = words[0];
-            allimages.Add(name);
+            if (!allimages.Contains(name)) allimages.Add(name);
           }
 
           foreach (var component in allimages)
@@ -117,7 +119,7 @@ namespace KubeOps.SinaLib.Pull
         // Build runs against the extracted batch workspace and is expected to produce
         // installation.batch inside it, which is copied out after all batches are built.
         Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(dI.FullName, new Mivavia.Workspace.Manager(iWorkspaceInfo.Path, true), new Tree());
-        FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
+        using FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
         batchAction.Build(fileStreamImp);
         fileStreamImp.Close();
       }
@@ -143,12 +145,12 @@ namespace KubeOps.SinaLib.Pull
           //instead we get the keys thus properties, in this case the image
           IList<string> allkeys = containers.GetAllKeys();
           IList<string> allimages = new List<string>();
-          for (int i = 0; i < allkeys.Count; i = i + 2)
+          for (int i = 0; i < allkeys.Count; i = i + 1)
           {
             string s = allkeys[i];
             string[] words = s.Split('.');
             string name = words[0];
-            allimages.Add(name);
+            if (!allimages.Contains(name)) allimages.Add(name);
           }
 
 
@@ -173,7 +175,7 @@ namespace KubeOps.SinaLib.Pull
 
         DirectoryInfo dI = new DirectoryInfo(pluginPath);
         Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(dI.FullName, new Mivavia.Workspace.Manager(uWorkspaceInfo.Path, true), new Tree());
-        FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
+        using FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
         batchAction.Build(fileStreamImp);
         fileStreamImp.Close();
       }
@@ -199,12 +201,12 @@ namespace KubeOps.SinaLib.Pull
           //instead we get the keys thus properties, in this case the image
           IList<string> allkeys = containers.GetAllKeys();
           IList<string> allimages = new List<string>();
-          for (int i = 0; i < allkeys.Count; i = i + 2)
+          for (int i = 0; i < allkeys.Count; i = i + 1)
           {
             string s = allkeys[i];
             string[] words = s.Split('.');
             string name = words[0];
-            allimages.Add(name);
+            if (!allimages.Contains(name)) allimages.Add(name);
           }
 
 
@@ -229,7 +231,7 @@ namespace KubeOps.SinaLib.Pull
 
         DirectoryInfo dI = new DirectoryInfo(pluginPath);
         Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(dI.FullName, new Mivavia.Workspace.Manager(dWorkspaceInfo.Path, true), new Tree());
-        FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
+        using FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
         batchAction.Build(fileStreamImp);
         fileStreamImp.Close();
       }
@@ -268,14 +270,14 @@ namespace KubeOps.SinaLib.Pull
         IList<string> allkeys = containers.GetAllKeys();
         IList<string> allimages = new List<string>();
         PodmanManager podmanManager = new PodmanManager();
-        // Same pairwise key walk as for the batches; the descriptor is processed after them so a
-        // podman failure leaves already rebuilt batches in place.
-        for (int i = 0; i < allkeys.Count; i = i + 2)
+        // Same key walk as for the batches; the descriptor is processed after them so a podman
+        // failure leaves already rebuilt batches in place.
+        for (int i = 0; i < allkeys.Count; i = i + 1)
         {
           string s = allkeys[i];
           string[] words = s.Split('.');
           string name = words[0];
-          allimages.Add(name);
+          if (!allimages.Contains(name)) allimages.Add(name);
         }
 
         foreach (var component in allimages)
@@ -339,10 +341,10 @@ namespace KubeOps.SinaLib.Pull
               catch (Exception e)
               {
                 Log.Debug1("pull", "Podman response: " + e.Message);
-                // Any podman failure ends the run before package.yaml is written, so the
-                // descriptor keeps its old image addresses while earlier images may already be
-                // pushed.
-                return;
+                // Any podman failure ends the run with its message before package.yaml is
+                // written, so the descriptor keeps its old image addresses while earlier images
+                // may already be pushed.
+                throw new AppException(0, e.Message);
               }
             }
             else
@@ -380,23 +382,23 @@ namespace KubeOps.SinaLib.Pull
             Log.Debug1("pull", "---------------------------------------------");
             Log.Debug1("pull", "Workspace-Path: " + WorkspaceInfo.Path);
             Log.Debug1("pull", "---------------------------------------------");
-            // Dictionary.Add throws on a duplicate, so the same file listed twice, or docs or logo
-            // equal to a listed file, aborts repacking.
+            // Dictionary.Add throws on a duplicate, so the same file listed twice aborts repacking;
+            // docs or logo equal to a listed file keep its one entry.
             dirs.Add(dir, WorkspaceInfo.Path + Path.DirectorySeparatorChar + dir);
           }
           var docs = ifile.Tree.GetElement("docs");
           if (docs != null)
           {
-            dirs.Add((string)docs,
-              WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)ifile.Tree.GetElement("docs"));
+            dirs[(string)docs] =
+              WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)ifile.Tree.GetElement("docs");
             Log.Debug1("pull", "File to compress " + docs);
           }
 
           var logo = ifile.Tree.GetElement("logo");
           if (logo != null)
           {
-            dirs.Add((string)logo,
-              WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)ifile.Tree.GetElement("logo"));
+            dirs[(string)logo] =
+              WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)ifile.Tree.GetElement("logo");
             Log.Debug1("pull", "File to compress " + logo);
           }
 

@@ -36,7 +36,8 @@ namespace KubeOps.SinaLib.PushLogic
             if (File.Exists(batchPath)) 
             {
                 var ws = new Mivavia.Workspace.Manager(PushWorkspaceInfoPath);
-                var workspaceInfo = ws.CreateAndExtractTgz("installbatch", File.OpenRead(batchPath));
+                using var batchStream = File.OpenRead(batchPath);
+                var workspaceInfo = ws.CreateAndExtractTgz("installbatch", batchStream);
                 Log.Debug1("push", "Workspace: batch" + workspaceInfo.Path);
             
                 var batchFilePath = workspaceInfo.Path + "/batch.yaml";
@@ -60,12 +61,12 @@ namespace KubeOps.SinaLib.PushLogic
                 
                     IList<String> keysOnce = new List<string>();
                 
-                    for (int i = 0; i < keys.Count; i += 2)
+                    for (int i = 0; i < keys.Count; i++)
                     {
                         var strings = keys[i].Split('.');
                         string keyOnce = strings[0];    // nginx.image  => only  containerName
                     
-                        keysOnce.Add(keyOnce);
+                        if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                     }
                 
                     IList<dynamic>? tasks = new List<dynamic>();
@@ -90,7 +91,7 @@ namespace KubeOps.SinaLib.PushLogic
                     new Mivavia.Project.BatchEngine.Action(PluginPath, new Mivavia.Workspace.Manager(workspaceInfo.Path),
                         new Mivavia.Fio.Tree());
                     
-                var inAsm = File.OpenRead(batchFilePath);
+                using var inAsm = File.OpenRead(batchFilePath);
                 action.Build(inAsm);
                 inAsm.Close();
                         
@@ -124,14 +125,14 @@ namespace KubeOps.SinaLib.PushLogic
                 
                 IList<String> keysOnce = new List<string>();
                 
-                for (int i = 0; i < keys.Count; i += 2)
+                for (int i = 0; i < keys.Count; i++)
                 {
                     
                     var strings = keys[i].Split('.');
                     string keyOnce = strings[0];    // nginx.image  => only nginx
                     System.Console.WriteLine("keyOnce: " + keyOnce);
                     
-                    keysOnce.Add(keyOnce);
+                    if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                 }
                 
                 IList<dynamic>? tasks = new List<dynamic>();
@@ -159,7 +160,7 @@ namespace KubeOps.SinaLib.PushLogic
                                 string logReportPull = "pull " + imageValue + ":" + tagValue;
                                 Log.Debug1("sina", logReportPull);
                                 
-                                string outputPull = podmanManager.RunProcessString("podman", "pull " + imageValue + ":" + tagValue + " --tls-verify=false");
+                                string outputPull = podmanManager.RunProcessString("podman", "pull " + imageValue + ":" + tagValue);
                                 Log.Debug1("sina", outputPull);
                                 
                                 string logReportTag = "tag " + imageValue + ":" + tagValue + " " + newImageValue + ":" + tagValue;
@@ -171,7 +172,7 @@ namespace KubeOps.SinaLib.PushLogic
                                 string logReportPush = "push " + newImageValue + ":" + tagValue;
                                 Log.Debug1("sina", logReportPush);
 
-                                string outputPush = podmanManager.RunProcessString("podman", "push " + newImageValue + ":" + tagValue + " --tls-verify=false");
+                                string outputPush = podmanManager.RunProcessString("podman", "push " + newImageValue + ":" + tagValue);
                                 Log.Debug1("sina", outputPush);
                             }
                             catch (Exception exception)
@@ -194,22 +195,22 @@ namespace KubeOps.SinaLib.PushLogic
                    pushData.Tree.SetElement("includes", "containers", key, "image", newImageValue);
                 }
                 pushData.Writer.Write(pushPackage, pushData.Tree);
+            }
 
-                // If property files exists
-                if (pushData.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
+            // If property files exists
+            if (pushData.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
+            {
+                var files = pushData.Tree.GetSubTree("includes.files");
+                var filesKeys = files.GetAllKeys();
+
+                // compress all files into one archive
+                var compressionRoot = new Dictionary<string, string>();
+                foreach (var filesKey in filesKeys)
                 {
-                    var files = pushData.Tree.GetSubTree("includes.files");
-                    var filesKeys = files.GetAllKeys();
-
-                    // compress all files into one archive
-                    var compressionRoot = new Dictionary<string, string>();
-                    foreach (var filesKey in filesKeys)
-                    {
-                        string pathInCompressionFile = files.GetElement(filesKey);
-                        compressionRoot.Add(pathInCompressionFile, PushWorkspaceInfoPath + DirectorySeparatorChar + pathInCompressionFile);
-                    }
-                    Tgz.Compress(PushWorkspaceInfoPath + DirectorySeparatorChar + "package.upload", compressionRoot);
+                    string pathInCompressionFile = files.GetElement(filesKey);
+                    compressionRoot.Add(pathInCompressionFile, PushWorkspaceInfoPath + DirectorySeparatorChar + pathInCompressionFile);
                 }
+                Tgz.Compress(PushWorkspaceInfoPath + DirectorySeparatorChar + "package.upload", compressionRoot);
             }
 
             return Combine(PushWorkspaceInfoPath, "package.upload");
@@ -280,12 +281,12 @@ namespace KubeOps.SinaLib.PushLogic
 
                 var podmanManager = new PodmanManager();
 
-                for (int i = 0; i < keys.Count; i += 2)
+                for (int i = 0; i < keys.Count; i++)
                 {
                     
                     var strings = keys[i].Split('.');
                     string keyOnce = strings[0];    // nginx.image  => only nginx
-                    keysOnce.Add(keyOnce);
+                    if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                 }
                 
                 IList<dynamic>? tasks = new List<dynamic>();
@@ -315,7 +316,7 @@ namespace KubeOps.SinaLib.PushLogic
                                 System.Console.WriteLine("podmanCommandPull: " + podmanCommandPull);
                                 Log.Debug1("sina", podmanCommandPull);
                                 
-                                string outputPull = podmanManager.RunProcessString("podman", "pull " + imageValue + ":" + tagValue + " --tls-verify=false");
+                                string outputPull = podmanManager.RunProcessString("podman", "pull " + imageValue + ":" + tagValue);
                                 System.Console.WriteLine("outputPull: " + outputPull);
                                 Log.Debug1("sina", "OutPutPull: " + outputPull);
                                 
@@ -331,7 +332,7 @@ namespace KubeOps.SinaLib.PushLogic
                                 System.Console.WriteLine("podmanCommandPush: " + podmanCommandPush);
                                 Log.Debug1("sina", podmanCommandPush);
 
-                                string outputPush = podmanManager.RunProcessString("podman", "push " + newImageValue + ":" + tagValue + " --tls-verify=false");
+                                string outputPush = podmanManager.RunProcessString("podman", "push " + newImageValue + ":" + tagValue);
                                 Log.Debug1("sina", "OutPutPush: " + outputPush);
                             }
                             catch (Exception exception)
@@ -373,13 +374,13 @@ namespace KubeOps.SinaLib.PushLogic
 
                 if (pushData.Tree.GetElement("docs") != null)
                 {
-                    compressionRoot.Add((string)pushData.Tree.GetElement("docs"), PushWorkspaceInfoPath + DirectorySeparatorChar + (string)pushData.Tree.GetElement("docs"));
+                    compressionRoot[(string)pushData.Tree.GetElement("docs")] = PushWorkspaceInfoPath + DirectorySeparatorChar + (string)pushData.Tree.GetElement("docs");
                     Log.Debug1("push", "File to compress " + pushData.Tree.GetElement("docs"));
                 }
                 
                 if (pushData.Tree.GetElement("logo") != null)
                 {
-                    compressionRoot.Add((string)pushData.Tree.GetElement("logo"), PushWorkspaceInfoPath + DirectorySeparatorChar + (string)pushData.Tree.GetElement("logo"));
+                    compressionRoot[(string)pushData.Tree.GetElement("logo")] = PushWorkspaceInfoPath + DirectorySeparatorChar + (string)pushData.Tree.GetElement("logo");
                     Log.Debug1("push", "File to compress " + pushData.Tree.GetElement("logo"));
                 }
                 Tgz.Compress(PushWorkspaceInfoPath + DirectorySeparatorChar + "package.upload", compressionRoot);
@@ -412,7 +413,8 @@ namespace KubeOps.SinaLib.PushLogic
                 if (File.Exists(batch))
                 {
                     var ws = new Mivavia.Workspace.Manager(PushWorkspaceInfoPath);
-                    var workspaceInfo = ws.CreateAndExtractTgz(workspaceType, File.OpenRead(batch));
+                    using var batchStream = File.OpenRead(batch);
+                    var workspaceInfo = ws.CreateAndExtractTgz(workspaceType, batchStream);
                     Log.Debug1("push", "Workspace: batch" + workspaceInfo.Path);
                 
                     var batchFilePath = workspaceInfo.Path + "/batch.yaml";
@@ -436,12 +438,12 @@ namespace KubeOps.SinaLib.PushLogic
                     
                         IList<String> keysOnce = new List<string>();
                     
-                        for (int i = 0; i < keys.Count; i += 2)
+                        for (int i = 0; i < keys.Count; i++)
                         {
                             var strings = keys[i].Split('.');
                             string keyOnce = strings[0];    // nginx.image  => only  containerName
                         
-                            keysOnce.Add(keyOnce);
+                            if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                         }
                     
                         IList<dynamic>? tasks = new List<dynamic>();
@@ -468,7 +470,7 @@ namespace KubeOps.SinaLib.PushLogic
                         new Mivavia.Project.BatchEngine.Action(PluginPath, new Mivavia.Workspace.Manager(workspaceInfo.Path),
                             new Mivavia.Fio.Tree());
 
-                    var inAsm = File.OpenRead(batchFilePath);
+                    using var inAsm = File.OpenRead(batchFilePath);
                     action.Build(inAsm);
                     inAsm.Close();
 
