@@ -57,6 +57,17 @@ namespace KubeOps.Tests
         }
 
         [Fact]
+        public void Local_tasks_take_a_package_that_lies_in_the_working_folder()
+        {
+            using var sandbox = new Sandbox();
+            sandbox.BuildPackage();
+            sandbox.Write("task.yaml", "sourcePath: package.sina\nsourceRegistry: \"\"\nlocal: true\ndeploymentName: web\n");
+            Assert.Contains("installation: task 1 apply", sandbox.Host("install", "task.yaml").Output);
+            Assert.Contains("update: task 1 apply", sandbox.Host("update", "task.yaml").Output);
+            Assert.Contains("delete: task 1 delete", sandbox.Host("delete", "task.yaml").Output);
+        }
+
+        [Fact]
         public void Install_task_pulls_a_hub_package()
         {
             using var sandbox = new Sandbox();

@@ -70,7 +70,9 @@ namespace KubeOps.Plugin
                 // Only the file name of sourcePath is kept, so a package named like one already in
                 // the working folder overwrites it (the copy passes overwrite true).
                 string path = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), System.IO.Path.GetFileName(sourcePath));
-                System.IO.File.Copy(sourcePath, path, true);
+                // A source already in the working folder stays where it is.
+                if (System.IO.Path.GetFullPath(sourcePath) != path)
+                    System.IO.File.Copy(sourcePath, path, true);
                 // From here on the library sees the copied path, not the one from configuration.
                 sourcePath = path;
             }

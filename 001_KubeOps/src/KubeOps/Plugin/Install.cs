@@ -81,7 +81,9 @@ namespace KubeOps.Plugin
                 // Keeps only the file name, so sources from different folders with the same name
                 // overwrite each other in the working folder.
                 string path = Path.Combine(Directory.GetCurrentDirectory(), Path.GetFileName(sourcePath));
-                System.IO.File.Copy(sourcePath, path, true);
+                // A source already in the working folder stays where it is.
+                if (Path.GetFullPath(sourcePath) != path)
+                    System.IO.File.Copy(sourcePath, path, true);
                 sourcePath = path;
             }
 

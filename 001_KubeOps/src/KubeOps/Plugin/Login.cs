@@ -15,10 +15,9 @@ namespace KubeOps.Plugin
         }
 
         /// <summary>
-        /// Returns nothing and swallows every failure after logging it, so callers cannot tell from
-        /// this method whether login succeeded.
+        /// Returns whether login succeeded; every failure is logged and returns false.
         /// </summary>
-        public void Run(ISandbox sandbox, ITree sinaTree)
+        public bool Run(ISandbox sandbox, ITree sinaTree)
         {
             try
             {
@@ -38,12 +37,14 @@ namespace KubeOps.Plugin
                 string password = mergedFioFiles.GetElement(passwordKey);
 
                 lib.Login(user, password);
+                return true;
             }
             catch (Exception)
             {
                 // A missing key, missing variable and a rejected login all end here with the same
                 // message.
                 sandbox.GetLoggingManager().Error("default", "Login failed. Please use a valid user/password variable for your values.", false);
+                return false;
             }
         }
     }

@@ -64,8 +64,9 @@ namespace KubeOps.Plugin
                 // different folders collide in the working folder.
                 string path = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), System.IO.Path.GetFileName(sourcePath));
                 // Not inside a try, so a missing source file throws out of Run rather than
-                // returning false.
-                System.IO.File.Copy(sourcePath, path, true);
+                // returning false. A source already in the working folder stays where it is.
+                if (System.IO.Path.GetFullPath(sourcePath) != path)
+                    System.IO.File.Copy(sourcePath, path, true);
                 sourcePath = path;
             }
 

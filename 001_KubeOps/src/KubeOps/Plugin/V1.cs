@@ -55,9 +55,7 @@ namespace KubeOps.Plugin
                 case "delete":
                     return new Delete(lib).Run(sandbox, task);
                 case "login":
-                    // Login reports its own failure on the log.
-                    new Login(lib).Run(sandbox, task);
-                    return true;
+                    return new Login(lib).Run(sandbox, task);
                 default:
                     sandbox.GetLoggingManager().Error("default", "Task " + taskName + " is not supported.", false);
                     return false;
