@@ -19,6 +19,22 @@ namespace KubeOps.Tests
             return sandbox;
         }
 
+        private static readonly string DotnetFolder = Path.GetDirectoryName(Environment.ProcessPath);
+
+        /// <summary>
+        /// A built package with one container, and a login.
+        /// </summary>
+        private static Sandbox ContainerPackage()
+        {
+            var sandbox = new Sandbox();
+            sandbox.Sina("create");
+            sandbox.Write("package.yaml", File.ReadAllText(Path.Combine(sandbox.Work, "package.yaml"))
+                .Replace("    template: template.yaml\n", "    template: template.yaml\n  containers:\n    nginx:\n      image: nginx\n      tag: \"1.25\"\n"));
+            sandbox.BuildPackage();
+            sandbox.Sina("login", "-u", "demo", "-p", "demo-password");
+            return sandbox;
+        }
+
         [Fact]
         public void Login_stores_the_login_and_logout_removes_it()
         {
@@ -47,16 +63,10 @@ namespace KubeOps.Tests
         [Fact]
         public void Push_of_containers_needs_podman()
         {
-            using var sandbox = new Sandbox();
-            sandbox.Sina("create");
-            sandbox.Write("package.yaml", File.ReadAllText(Path.Combine(sandbox.Work, "package.yaml"))
-                .Replace("    template: template.yaml\n", "    template: template.yaml\n  containers:\n    nginx:\n      image: nginx\n      tag: \"1.25\"\n"));
-            sandbox.BuildPackage();
-            sandbox.Sina("login", "-u", "demo", "-p", "demo-password");
-            string dotnetFolder = Path.GetDirectoryName(Environment.ProcessPath);
-            Assert.Contains("Podman installation required.", sandbox.Run("sina.dll", dotnetFolder, "push", "--hub", "public").Output);
+            using Sandbox sandbox = ContainerPackage();
+            Assert.Contains("Podman installation required.", sandbox.Run("sina.dll", DotnetFolder, "push", "--hub", "public").Output);
             string stubs = Path.Combine(Sandbox.RepositoryFolder, "stubs", "bin");
-            string output = sandbox.Run("sina.dll", stubs + ":" + dotnetFolder, "push", "--hub", "public").Output;
+            string output = sandbox.Run("sina.dll", stubs + ":" + DotnetFolder, "push", "--hub", "public").Output;
             Assert.Contains("outputTag: podman tag docker.io/library/nginx:1.25 localhost:5000/public/demo/docker.io/library/nginx:1.25", output);
             Assert.Contains("Push successful", output);
         }
@@ -76,14 +86,8 @@ namespace KubeOps.Tests
         [System.Runtime.Versioning.SupportedOSPlatform("linux")]
         public void Install_of_a_hub_package_stops_when_podman_fails()
         {
-            using var sandbox = new Sandbox();
-            sandbox.Sina("create");
-            sandbox.Write("package.yaml", File.ReadAllText(Path.Combine(sandbox.Work, "package.yaml"))
-                .Replace("    template: template.yaml\n", "    template: template.yaml\n  containers:\n    nginx:\n      image: nginx\n      tag: \"1.25\"\n"));
-            sandbox.BuildPackage();
-            sandbox.Sina("login", "-u", "demo", "-p", "demo-password");
-            string dotnetFolder = Path.GetDirectoryName(Environment.ProcessPath);
-            sandbox.Run("sina.dll", Path.Combine(Sandbox.RepositoryFolder, "stubs", "bin") + ":" + dotnetFolder, "push", "--hub", "public");
+            using Sandbox sandbox = ContainerPackage();
+            sandbox.Run("sina.dll", Path.Combine(Sandbox.RepositoryFolder, "stubs", "bin") + ":" + DotnetFolder, "push", "--hub", "public");
             foreach (string apiversion in new[] { "mivavia/kubeops/sina/package/v3", "mivavia/sina/package/v2" })
             {
                 Sandbox.Pack(Path.Combine(sandbox.Hub, "public", "demo", "v" + apiversion.Last() + "_0.1.0.sina"), ("package.yaml",
@@ -96,7 +100,7 @@ namespace KubeOps.Tests
             File.SetUnixFileMode(Path.Combine(failingBin, "podman"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             foreach (string package in new[] { "demo/example:0.1.0", "demo/v3:0.1.0", "demo/v2:0.1.0" })
             {
-                string output = sandbox.Run("sina.dll", failingBin + ":" + dotnetFolder, "install", package, "--hub", "public", "--dname", "web").Output;
+                string output = sandbox.Run("sina.dll", failingBin + ":" + DotnetFolder, "install", package, "--hub", "public", "--dname", "web").Output;
                 Assert.Contains("registry not reachable", output);
                 Assert.DoesNotContain("Installation successful", output);
             }
