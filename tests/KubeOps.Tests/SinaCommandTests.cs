@@ -136,7 +136,7 @@ namespace KubeOps.Tests
         }
 
         [Fact]
-        public void Build_packs_every_container_files_in_subfolders_and_docs_also_listed_as_file()
+        public void Build_packs_every_container_files_in_subfolders_and_docs_also_listed_as_file_without_a_delete_stage()
         {
             using var sandbox = new Sandbox();
             sandbox.Sina("create");
@@ -145,12 +145,14 @@ namespace KubeOps.Tests
             sandbox.Write("docs.md", "# example");
             sandbox.Write("package.yaml", "docs: docs.md\n" + File.ReadAllText(Path.Combine(sandbox.Work, "package.yaml")).Replace(
                 "    template: template.yaml\n",
-                "    template: templates/template.yaml\n    docs: docs.md\n  containers:\n    web:\n      image: nginx\n    cache:\n      image: redis\n"));
+                "    template: templates/template.yaml\n    deleteNotes: docs.md\n  containers:\n    web:\n      image: nginx\n    cache:\n      image: redis\n")
+                .Replace("delete:\n  tasks:\n    - task: delete\n      file: template\n", ""));
             sandbox.BuildPackage();
             string package = Path.Combine(sandbox.Work, "package.sina");
             Assert.Contains("image: docker.io/library/redis", Sandbox.ReadFromPackage(package, "package.yaml"));
             Assert.Contains("greeting: hello", Sandbox.ReadFromPackage(package, "templates/template.yaml"));
             Assert.Equal("# example", Sandbox.ReadFromPackage(package, "docs.md"));
+            Assert.Contains("There is no delete-section for this package.", sandbox.Sina("delete", "-p", "package.sina", "--dname", "web").Output);
         }
 
         [Fact]
