@@ -844,12 +844,12 @@ namespace KubeOps.SinaLib
             {
                 // Only a saved deployment can be updated: an unknown or empty name throws here,
                 // before the update runs.
-                new Storage(SinaPath).GetDeploymentByDeploymentname(deploymentName);
+                Storage storage = new Storage(SinaPath);
+                storage.GetDeploymentByDeploymentname(deploymentName);
                 KubeOps.SinaLib.Update update = new KubeOps.SinaLib.Update();
                 update.APIV4(GzTarExtract.Path, packageYaml, PluginPath, SinaPath,
                     userValuesStreams, nameSpace, deploymentName);
 
-                Storage storage = new Storage(SinaPath);
                 // The stored record is changed only after APIV4 returns without throwing.
                 storage.UpdateDeployment(deploymentName, deploymentpath, hub);
             }

@@ -50,10 +50,8 @@ namespace KubeOps.SinaLib
         }
         public bool UpdateDeployment(string deploymentname, string packagename, string isPublic)
         {
-            // Only keys under data.<deploymentname> count, so a name that was never saved is not
-            // present.
-            var deployment_exists = DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + "."));
-            if(deployment_exists == null){
+            // Only a saved deployment counts, so a name that merely is part of a key is not present.
+            if(!ExistsDeploymentByDeploymentname(deploymentname)){
                 return false;
             } else {
                 // Overwrite saved informations
@@ -107,7 +105,7 @@ namespace KubeOps.SinaLib
         public StorageDataMapper GetDeploymentByDeploymentname(string deploymentname)
         {
             // Same check as in UpdateDeployment; a name that only partly matches a key is not found.
-            if(DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + ".")) == null) {
+            if(!ExistsDeploymentByDeploymentname(deploymentname)) {
                 throw new Exception("Deployment Key \"" + deploymentname + "\" in deployment.yaml not found.");
             }
             var deploymentDataSubtree = DeploymentFile.Tree.GetSubTree("data."+deploymentname);
