@@ -10,21 +10,17 @@ namespace KubeOps.SinaLib
 
         public Authentication(string authenticationDirectory)
         {
-            var especialFile = Path.Combine(authenticationDirectory, "authentication.yaml");
-            if (System.IO.File.Exists(especialFile))
+            var authenticationFile = Path.Combine(authenticationDirectory, "authentication.yaml");
+            if (System.IO.File.Exists(authenticationFile))
             {
                 IFile data = new Mivavia.Fio.File();
 
-                data.Reader.Read(especialFile);
-
-                var authToken = string.Empty;
-
-                authToken = data.Tree.GetElement("authentication");
+                data.Reader.Read(authenticationFile);
 
                 // The file yields only a token, so the user name is set empty, not null, to mark a
                 // loaded login.
                 Username = "";
-                Token = authToken;
+                Token = data.Tree.GetElement("authentication");
             }
             else
             {

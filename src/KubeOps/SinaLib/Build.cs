@@ -66,12 +66,12 @@ namespace KubeOps.SinaLib
          bool logoIsPng = false;
          if (packageYaml.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("logo")) != null)
          {
-            string documentation = packageYaml.Tree.GetElement("logo");
-            if (File.Exists(documentation))
+            string logo = packageYaml.Tree.GetElement("logo");
+            if (File.Exists(logo))
             {
                // The logo must be readable and at least eight bytes long; anything shorter or with
                // another signature aborts the whole build with an error in the output tree.
-               using (FileStream masterImage = new FileStream(documentation, FileMode.Open, FileAccess.Read))
+               using (FileStream masterImage = new FileStream(logo, FileMode.Open, FileAccess.Read))
                {
                   // https://www.hackthis.co.uk/articles/how-to-check-if-an-image-is-a-png-file
                   // Read first 8 bytes (file header)                  
@@ -97,7 +97,7 @@ namespace KubeOps.SinaLib
             }
             else
             {
-               Log.Warning("sina", "file " + documentation + " not found.", false);
+               Log.Warning("sina", "file " + logo + " not found.", false);
             }
          }
 
@@ -146,13 +146,12 @@ namespace KubeOps.SinaLib
                   if (!subKeys.Contains(element)) subKeys.Add(element);
                }
 
-               foreach (string s in subKeys)
+               foreach (string containerName in subKeys)
                {
                   // Only the image element of each container is rewritten in the package; the tag
                   // and any other leaves keep the values copied from the description.
-                  string funtionName = s;
-                  string image = include.GetSubTree(s).GetElement("image");
-                  string tag = include.GetSubTree(s).GetElement("tag");
+                  string image = include.GetSubTree(containerName).GetElement("image");
+                  string tag = include.GetSubTree(containerName).GetElement("tag");
                   string registry = "";
 
                   Log.Debug1("sina", "from: " + image, false);
@@ -189,10 +188,10 @@ namespace KubeOps.SinaLib
                   }
 
                   Log.Debug1("sina", "rewrite to: " + image, false);
-                  Log.Debug1("sina", funtionName, false);
+                  Log.Debug1("sina", containerName, false);
                   Log.Debug1("sina", image, false);
                   Log.Debug1("sina", tag, false);
-                  package.SetElement(new string[] { "includes", "containers", funtionName, "image" }, image);
+                  package.SetElement(new string[] { "includes", "containers", containerName, "image" }, image);
                }
             }
          }
@@ -271,8 +270,8 @@ namespace KubeOps.SinaLib
                   foreach (string key in importedFiles)
                   {
                      Log.Debug1("sina", key, false);
-                     ITree ivk = package.GetSubTree("includes.files");
-                     string index = ivk.GetElement(key);
+                     ITree packageFiles = package.GetSubTree("includes.files");
+                     string index = packageFiles.GetElement(key);
                      importTree.SetElement(key, "../" + index);
                   }
                   import.SetSubTree("files", importTree);
@@ -287,9 +286,9 @@ namespace KubeOps.SinaLib
                   foreach (string key in importedFiles)
                   {
                      Log.Debug1("sina", key, false);
-                     ITree ivk = package.GetSubTree("includes.containers");
-                     ITree tzu = ivk.GetSubTree(key);
-                     importTree.SetSubTree(key, tzu);
+                     ITree packageContainers = package.GetSubTree("includes.containers");
+                     ITree container = packageContainers.GetSubTree(key);
+                     importTree.SetSubTree(key, container);
                   }
                   import.SetSubTree("containers", importTree);
                }
@@ -396,8 +395,8 @@ namespace KubeOps.SinaLib
                   foreach (string key in importedFiles)
                   {
                      Log.Debug1("sina", key, false);
-                     ITree ivk = package.GetSubTree("includes.files");
-                     string index = ivk.GetElement(key);
+                     ITree packageFiles = package.GetSubTree("includes.files");
+                     string index = packageFiles.GetElement(key);
                      importTree.SetElement(key, "../" + index);
                   }
                   import.SetSubTree("files", importTree);
@@ -410,9 +409,9 @@ namespace KubeOps.SinaLib
                   foreach (string key in importedFiles)
                   {
                      Log.Debug1("sina", key, false);
-                     ITree ivk = package.GetSubTree("includes.containers");
-                     ITree tzu = ivk.GetSubTree(key);
-                     importTree.SetSubTree(key, tzu);
+                     ITree packageContainers = package.GetSubTree("includes.containers");
+                     ITree container = packageContainers.GetSubTree(key);
+                     importTree.SetSubTree(key, container);
                   }
                   import.SetSubTree("containers", importTree);
                }
@@ -509,8 +508,8 @@ namespace KubeOps.SinaLib
                   foreach (string key in importedFiles)
                   {
                      Log.Debug1("sina", key, false);
-                     ITree ivk = package.GetSubTree("includes.files");
-                     string index = ivk.GetElement(key);
+                     ITree packageFiles = package.GetSubTree("includes.files");
+                     string index = packageFiles.GetElement(key);
                      importTree.SetElement(key, "../" + index);
                   }
                   import.SetSubTree("files", importTree);
@@ -523,9 +522,9 @@ namespace KubeOps.SinaLib
                   foreach (string key in importedFiles)
                   {
                      Log.Debug1("sina", key, false);
-                     ITree ivk = package.GetSubTree("includes.containers");
-                     ITree tzu = ivk.GetSubTree(key);
-                     importTree.SetSubTree(key, tzu);
+                     ITree packageContainers = package.GetSubTree("includes.containers");
+                     ITree container = packageContainers.GetSubTree(key);
+                     importTree.SetSubTree(key, container);
                   }
                   import.SetSubTree("containers", importTree);
                }

@@ -17,9 +17,6 @@ namespace KubeOps.SinaLib
     {
         public void APIV4(string WorkspaceInfoPath, ITree PackageTree, string PluginPath, string SinaPath, List<FileStream> ListFilestream, string nameSpace, string Deploymentname)
         {
-            string packagePath = WorkspaceInfoPath + "/package.yaml";
-            string BatchPath = WorkspaceInfoPath + "/delete.batch";
-
             Tree tr = new Tree();
             Storage SinaStorage = new Storage(SinaPath);
             // This lookup runs before any check, so an unknown deployment name fails here, ahead
@@ -27,11 +24,9 @@ namespace KubeOps.SinaLib
             SinaStorage.GetDeploymentByDeploymentname(Deploymentname);
 
             tr.SetElement("abspluginpath", PluginPath);
-            string wp = WorkspaceInfoPath + '/';
-            tr.SetElement("absworkingpath", wp);
+            tr.SetElement("absworkingpath", WorkspaceInfoPath + '/');
             tr.SetElement("absconfigpath", SinaPath);
-            string cp = Path.Combine(@SinaPath, "config.yaml");
-            tr.SetElement("absconfigfilepath", cp);
+            tr.SetElement("absconfigfilepath", Path.Combine(SinaPath, "config.yaml"));
             tr.SetElement("namespace", nameSpace);
           
             // Must match the package's apiversion exactly; any other value aborts before the batch
@@ -49,11 +44,11 @@ namespace KubeOps.SinaLib
             }
 
             ITree BatchEngineTree = PackageTree.GetSubTree("delete.batchengine");
-            string batchFileName = (string)BatchEngineTree.GetElement("file");
+            string batchFileName = BatchEngineTree.GetElement("file");
             // The tree passes plugin, working, config and namespace paths to the batch engine; the
             // working path keeps its trailing slash.
-            Action booleanAction = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), tr);
-            booleanAction.Run(File.OpenRead(WorkspaceInfoPath + '/' + batchFileName), ListFilestream, WorkspaceInfoPath);
+            Action action = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), tr);
+            action.Run(File.OpenRead(WorkspaceInfoPath + '/' + batchFileName), ListFilestream, WorkspaceInfoPath);
             // The recorded deployment is only removed after Run returns, so a failing batch leaves
             // the record in place.
             SinaStorage.DeleteDeployment(Deploymentname);

@@ -345,10 +345,10 @@ namespace KubeOps.SinaLib
             Log.Debug1("install", "installation package", false);
             string version = packageYaml.GetElement("apiversion");
             Log.Debug3("default", "ApiVersion: " + version, false);
-            install install;
+            Install install;
             try
             {
-                install = new KubeOps.SinaLib.install();
+                install = new KubeOps.SinaLib.Install();
                 // Only the v4 installer receives the cluster namespace; v2 and v3 receive only the
                 // generated or checked deployment name.
                 switch (version)
@@ -392,7 +392,6 @@ namespace KubeOps.SinaLib
         /// </summary>
         public Mivavia.Fio.ITree Lint(string sourcePath)
         {
-            var packageName = string.Empty;
             var errorFlag = true;
 
             Mivavia.Fio.ITree packageTree = new Mivavia.Fio.Tree();
@@ -466,7 +465,6 @@ namespace KubeOps.SinaLib
             Storage storage = new Storage(SinaPath);
             List<StorageDataMapper> deployments = storage.GetAllDeployments();
 
-            //## NCO-383
             var table = new ConsoleTable("Deployment", "Package", "PublicHub", "Hub");
 
             // Null hub names are replaced with empty text so the comparison below cannot throw.
@@ -516,10 +514,10 @@ namespace KubeOps.SinaLib
 
             Mivavia.Fio.ITree returnTree = new Mivavia.Fio.Tree();
 
-            // 1. Append sina-packagename for authentication.
+            // Append sina-packagename for authentication.
             string authenticationPath = Path.Combine(this.SinaPath, "authentication.yaml");
 
-            // 2. Format package name to storable value
+            // Format package name to storable value
             var result = SplitPackageName(packageName);
 
             result.TryGetValue("username", out var usernameS);
@@ -552,7 +550,7 @@ namespace KubeOps.SinaLib
 
             try
             {
-                // 3. Call pull hntInterface
+                // Call pull hubInterface
                 this.HubLibObject.Pull(this.DispatcherUri, "4", hub, usernameS, appnameS, versionS, authenticationPath,
                     destinationPath);
             }
@@ -646,21 +644,21 @@ namespace KubeOps.SinaLib
             
             // By preference, unzip into temp-folder let the following routine load the file from there.
             byte[] gzTarFileBytesLoad = System.IO.File.ReadAllBytes(sourcePath);
-            Stream sString = new MemoryStream(gzTarFileBytesLoad);
+            Stream gzTarStream = new MemoryStream(gzTarFileBytesLoad);
             // Extraction uses the Workspace field, so SetConfig must run before Push.
-            Mivavia.Workspace.Info checkWorkspaceGzTar = Workspace.CreateAndExtractTgz("package", sString);
-            sString.Close();
+            Mivavia.Workspace.Info checkWorkspaceGzTar = Workspace.CreateAndExtractTgz("package", gzTarStream);
+            gzTarStream.Close();
             string packageFilePath = Path.Combine(checkWorkspaceGzTar.Path, "package.yaml");
 
-            Mivavia.Fio.IFile readPath = new Mivavia.Fio.File();
-            readPath.Reader.Read(packageFilePath);
+            Mivavia.Fio.IFile packageFile = new Mivavia.Fio.File();
+            packageFile.Reader.Read(packageFilePath);
 
-            string version2 = readPath.Tree.GetElement("apiversion");
+            string version = packageFile.Tree.GetElement("apiversion");
 
             KubeOps.SinaLib.PushLogic.Push push = new KubeOps.SinaLib.PushLogic.Push();
             string packageTreeTarBall;
             // Only v3 and v4 packages can be pushed; v2 packages are rejected with code 99.
-            switch (version2)
+            switch (version)
             {
                 case "mivavia/kubeops/sina/package/v3":
                     packageTreeTarBall = push.APIV3(checkWorkspaceGzTar.Path, imageURI, PluginPath);
@@ -674,7 +672,7 @@ namespace KubeOps.SinaLib
 
             try
             {
-                //3. Call push hubInterface
+                // Call push hubInterface
                 this.HubLibObject.Push(this.DispatcherUri, "4", hub, packageTreeTarBall,
                     Path.Combine(this.SinaPath, "authentication.yaml"));
             }
@@ -749,7 +747,7 @@ namespace KubeOps.SinaLib
                 nameSpace = "default";
             }
             
-            // A. User does not give any parameter
+            // User does not give any parameter
             if (string.IsNullOrEmpty(sourcePath))
             {
                 returnTree.SetElement("update", "Package '" + sourcePath + "' does not exists.");
@@ -759,7 +757,7 @@ namespace KubeOps.SinaLib
 
             var hubpath = string.Empty;
 
-            // B. The package has to be pulled.
+            // The package has to be pulled.
             if (!string.IsNullOrEmpty(sourcePath) && !isLocal)
             {
                 Pull(sourcePath, new DirectoryInfo(cacheWorkspceDir.Path).ToString(), sourceRegistry, hub, true);
@@ -867,13 +865,13 @@ namespace KubeOps.SinaLib
         public Mivavia.Fio.ITree Version()
         {
             WorkspaceCleanup.PreCleanup(SinaPath, HouseKeeping);
-            var version = "This work is licensed under " +
+            var license = "This work is licensed under " +
                                      "Creative Commons Attribution - NoDerivatives 4.0 International License" +
                                      "(see https://creativecommons.org/licenses/by-nd/4.0/legalcode for more details).";
             var company = "© Example Company, Example Street 1, 00000 Exampletown, 2023";
             
             Mivavia.Fio.ITree returnTree = new Mivavia.Fio.Tree();
-            returnTree.SetElement("license", version);
+            returnTree.SetElement("license", license);
             returnTree.SetElement("company", company);
             return returnTree;
         }
@@ -984,8 +982,6 @@ namespace KubeOps.SinaLib
         /// </summary>
         private bool batchengineLint(Mivavia.Fio.ITree runTree)
         {
-            bool successFlag = false;
-            
             Mivavia.Fio.ITree executerParameter = new Mivavia.Fio.Tree();
             Workspace = new Mivavia.Workspace.Manager(this.SinaPath, HouseKeeping);
             this.lintWorkspaceInfo = new Mivavia.Workspace.Info("BatchengineLint", this.PluginPath, this.AppSessionUID);
@@ -993,23 +989,15 @@ namespace KubeOps.SinaLib
 
             try
             {
-                string pathName = this.PluginPath;
-                executerParameter.SetElement("abspluginpath", pathName);
-
-                string tempWorkspaceUsage = (tempRandWorkspaceDir.Path + "/");
-                executerParameter.SetElement("absworkingpath", tempWorkspaceUsage);
-
-                string sinaPath = this.SinaPath;
-                executerParameter.SetElement("absconfigpath", sinaPath);
-
-                string sinaPathWithConfigYaml = Path.Combine(this.SinaPath, "config.yaml");
-                executerParameter.SetElement("absconfigfilepath", sinaPathWithConfigYaml);
+                executerParameter.SetElement("abspluginpath", this.PluginPath);
+                executerParameter.SetElement("absworkingpath", tempRandWorkspaceDir.Path + "/");
+                executerParameter.SetElement("absconfigpath", this.SinaPath);
+                executerParameter.SetElement("absconfigfilepath", Path.Combine(this.SinaPath, "config.yaml"));
 
                 //  Start Exec.
                 Mivavia.Project.BatchEngine.Action action = new Mivavia.Project.BatchEngine.Action(this.PluginPath,
                     new Mivavia.Workspace.Manager(tempRandWorkspaceDir.Path, true), executerParameter);
-                successFlag = action.Lint(runTree);
-                return successFlag;
+                return action.Lint(runTree);
             }
             catch (Exception e)
             {

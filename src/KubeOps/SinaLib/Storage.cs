@@ -10,17 +10,17 @@ namespace KubeOps.SinaLib
     public class Storage
     {
         private Manager Log = Manager.Instance;
-        private string userWorkspace;
+        private string deploymentFilePath;
         private IFile DeploymentFile;
-        public Storage(string kubeOpsRoot)
+        public Storage(string sinaPath)
         {
-            userWorkspace = Path.Combine(kubeOpsRoot, "deployment.yaml");
+            deploymentFilePath = Path.Combine(sinaPath, "deployment.yaml");
             DeploymentFile = new Mivavia.Fio.File();
             // An existing file is read once here; later methods only see this in-memory tree until
             // they write it back.
-            if (System.IO.File.Exists(userWorkspace))
+            if (System.IO.File.Exists(deploymentFilePath))
             {
-                DeploymentFile.Reader.Read(userWorkspace);
+                DeploymentFile.Reader.Read(deploymentFilePath);
             }
             else
             {
@@ -42,10 +42,10 @@ namespace KubeOps.SinaLib
                     deploymentname,
                     tree
                 );
-            Log.Debug1(Manager.channelDefault, "Writing deployment to " + userWorkspace);
+            Log.Debug1(Manager.channelDefault, "Writing deployment to " + deploymentFilePath);
             // Every change is written straight to disk, so the file always matches the tree after
             // a successful call.
-            DeploymentFile.Writer.Write(userWorkspace);
+            DeploymentFile.Writer.Write(deploymentFilePath);
             return true;
         }
         public bool UpdateDeployment(string deploymentname, string packagename, string isPublic)
@@ -59,9 +59,9 @@ namespace KubeOps.SinaLib
                 // The isPublic argument is stored under the "isprivate" key; hubname is left as
                 // saved.
                 DeploymentFile.Tree.SetElement("data." + deploymentname + ".isprivate",isPublic);
-                DeploymentFile.Writer.Write(userWorkspace);
+                DeploymentFile.Writer.Write(deploymentFilePath);
                 Log.Debug1(Manager.channelDefault, "Deployment " + deploymentname + " in package " + packagename + "updated. Package is private: " + isPublic);
-                Log.Debug1(Manager.channelDefault, "File: " + userWorkspace + " updated");
+                Log.Debug1(Manager.channelDefault, "File: " + deploymentFilePath + " updated");
                 return true;
             }
             
@@ -96,9 +96,9 @@ namespace KubeOps.SinaLib
             // later calls see the removal.
             deploymentFileStream.Reader.Read(permanentByteArray);
             DeploymentFile = deploymentFileStream;
-            DeploymentFile.Writer.Write(userWorkspace);
+            DeploymentFile.Writer.Write(deploymentFilePath);
             Log.Debug1(Manager.channelDefault, deploymentname + " removed");
-            Log.Debug1(Manager.channelDefault, "File: " + userWorkspace + " updated");
+            Log.Debug1(Manager.channelDefault, "File: " + deploymentFilePath + " updated");
             return true;
         }
 

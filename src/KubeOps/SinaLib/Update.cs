@@ -28,20 +28,13 @@ namespace KubeOps.SinaLib
             string Deploymentname
         )
         {
-            var templateFileName = "package.yaml";
-            var updateFileName = "update.batch";
-            string absTemplateFilePath = WorkspaceInfoPath + "/" + templateFileName;
-            string absPathToUpdate = WorkspaceInfoPath + "/" + updateFileName;
-
             // These options are given to the batch engine; the working path ends with "/" so it
             // can be joined directly to file names.
             Tree optionSpace = new Tree();
             optionSpace.SetElement("abspluginpath", PluginPath);
-            string abs_workingpath = WorkspaceInfoPath+"/";
-            optionSpace.SetElement("absworkingpath", abs_workingpath);
+            optionSpace.SetElement("absworkingpath", WorkspaceInfoPath + "/");
             optionSpace.SetElement("absconfigpath", SinaPath);
-            var abs_configfilepath = Path.Combine(SinaPath, "config.yaml");
-            optionSpace.SetElement("absconfigfilepath", abs_configfilepath);
+            optionSpace.SetElement("absconfigfilepath", Path.Combine(SinaPath, "config.yaml"));
             optionSpace.SetElement("namespace", nameSpace);
             // Only v4 packages are accepted; any other or missing apiversion stops the update
             // before any batch step runs.
@@ -56,14 +49,14 @@ namespace KubeOps.SinaLib
 
             }
             // Workspace case with BatchFile
-            ITree updateStateement = PackageTree.GetSubTree("update.batchengine");
-            string updateStateementFile = updateStateement.GetElement("file");
-            var Manager = new Manager(WorkspaceInfoPath, true);
+            ITree updateBatchEngine = PackageTree.GetSubTree("update.batchengine");
+            string updateBatchFile = updateBatchEngine.GetElement("file");
+            var workspaceManager = new Manager(WorkspaceInfoPath, true);
 
-            Action action = new Action(PluginPath, Manager, optionSpace);
+            Action action = new Action(PluginPath, workspaceManager, optionSpace);
             // The batch file named in update.batchengine.file is opened relative to the workspace
             // folder.
-            action.Run(File.OpenRead(WorkspaceInfoPath + "/" + updateStateementFile), ListFilestream, WorkspaceInfoPath);
+            action.Run(File.OpenRead(WorkspaceInfoPath + "/" + updateBatchFile), ListFilestream, WorkspaceInfoPath);
 
         }
     }

@@ -118,19 +118,19 @@ namespace KubeOps.SinaLib.Pull
                             }
                             try
                             {
-                                string output0 = "pull " + imageString + ":" + tagString;
-                                Log.Debug1("sina", output0);
-                                string output1 = podmanManager.RunProcessString("podman", @"pull " + imageString + ":" + tagString);
-                                Log.Debug1("sina", output1);
-                                string output2 = String.Format("tag {0}:{1} {2}:{1}", imageString, tagString, rewriteString);
-                                Log.Debug1("sina", output2);
-                                string output3 = podmanManager.RunProcessString("podman", String.Format("tag {0}:{1} {2}:{1}",imageString,tagString,rewriteString));
-                                Log.Debug1("sina", output3);
-                                string output4 = "push " + rewriteString + ":" + tagString;
-                                Log.Debug1("sina", output4);
-                                string output5 = podmanManager.RunProcessString("podman", @"push " + rewriteString + ":" + tagString);
+                                string podmanCommandPull = "pull " + imageString + ":" + tagString;
+                                Log.Debug1("sina", podmanCommandPull);
+                                string outputPull = podmanManager.RunProcessString("podman", @"pull " + imageString + ":" + tagString);
+                                Log.Debug1("sina", outputPull);
+                                string podmanCommandTag = String.Format("tag {0}:{1} {2}:{1}", imageString, tagString, rewriteString);
+                                Log.Debug1("sina", podmanCommandTag);
+                                string outputTag = podmanManager.RunProcessString("podman", String.Format("tag {0}:{1} {2}:{1}",imageString,tagString,rewriteString));
+                                Log.Debug1("sina", outputTag);
+                                string podmanCommandPush = "push " + rewriteString + ":" + tagString;
+                                Log.Debug1("sina", podmanCommandPush);
+                                string outputPush = podmanManager.RunProcessString("podman", @"push " + rewriteString + ":" + tagString);
 
-                                Log.Debug1("sina", output5);
+                                Log.Debug1("sina", outputPush);
                             }
                             catch (Exception e)
                             {

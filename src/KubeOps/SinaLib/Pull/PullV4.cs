@@ -93,8 +93,6 @@ namespace KubeOps.SinaLib.Pull
 
           foreach (var component in allimages)
           {
-            string component2 = component;
-
             string image = containers.GetSubTree(component).GetElement("image");
             string version = containers.GetSubTree(component).GetElement("tag");
 
@@ -108,17 +106,17 @@ namespace KubeOps.SinaLib.Pull
             image = registry + nimage;
             Log.Debug1("pull", "rewrite to: " + image + ":" + version);
 
-            input.Tree.SetElement(new string[] { "import", "containers", component2, "image" }, image);
+            input.Tree.SetElement(new string[] { "import", "containers", component, "image" }, image);
           }
 
           // The rewritten batch.yaml must be on disk before Build reads it below.
           input.Writer.Write(impfilename, input.Tree);
         }
 
-        DirectoryInfo dI = new DirectoryInfo(pluginPath);
+        DirectoryInfo pluginsDir = new DirectoryInfo(pluginPath);
         // Build runs against the extracted batch workspace and is expected to produce
         // installation.batch inside it, which is copied out after all batches are built.
-        Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(dI.FullName, new Mivavia.Workspace.Manager(iWorkspaceInfo.Path, true), new Tree());
+        Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(pluginsDir.FullName, new Mivavia.Workspace.Manager(iWorkspaceInfo.Path, true), new Tree());
         using FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
         batchAction.Build(fileStreamImp);
         fileStreamImp.Close();
@@ -156,8 +154,6 @@ namespace KubeOps.SinaLib.Pull
 
           foreach (var component in allimages)
           {
-            string component2 = component;
-
             string image = containers.GetSubTree(component).GetElement("image");
             string version = containers.GetSubTree(component).GetElement("tag");
             Log.Debug1("pull", "from: " + image + ":" + version);
@@ -167,14 +163,14 @@ namespace KubeOps.SinaLib.Pull
             image = registry + nimage;
             Log.Debug1("pull",  "rewrite to: " + image + ":" + version);
 
-            input.Tree.SetElement(new string[] { "import", "containers", component2, "image" }, image);
+            input.Tree.SetElement(new string[] { "import", "containers", component, "image" }, image);
           }
 
           input.Writer.Write(impfilename, input.Tree);
         }
 
-        DirectoryInfo dI = new DirectoryInfo(pluginPath);
-        Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(dI.FullName, new Mivavia.Workspace.Manager(uWorkspaceInfo.Path, true), new Tree());
+        DirectoryInfo pluginsDir = new DirectoryInfo(pluginPath);
+        Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(pluginsDir.FullName, new Mivavia.Workspace.Manager(uWorkspaceInfo.Path, true), new Tree());
         using FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
         batchAction.Build(fileStreamImp);
         fileStreamImp.Close();
@@ -212,8 +208,6 @@ namespace KubeOps.SinaLib.Pull
 
           foreach (var component in allimages)
           {
-            string component2 = component;
-
             string image = containers.GetSubTree(component).GetElement("image");
             string version = containers.GetSubTree(component).GetElement("tag");
             Log.Debug1("pull", "from: " + image + ":" + version);
@@ -223,14 +217,14 @@ namespace KubeOps.SinaLib.Pull
             image = registry + nimage;
             Log.Debug1("pull", "rewrite to: " + image + ":" + version);
 
-            input.Tree.SetElement(new string[] { "import", "containers", component2, "image" }, image);
+            input.Tree.SetElement(new string[] { "import", "containers", component, "image" }, image);
           }
 
           input.Writer.Write(impfilename, input.Tree);
         }
 
-        DirectoryInfo dI = new DirectoryInfo(pluginPath);
-        Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(dI.FullName, new Mivavia.Workspace.Manager(dWorkspaceInfo.Path, true), new Tree());
+        DirectoryInfo pluginsDir = new DirectoryInfo(pluginPath);
+        Mivavia.Project.BatchEngine.Action batchAction = new Mivavia.Project.BatchEngine.Action(pluginsDir.FullName, new Mivavia.Workspace.Manager(dWorkspaceInfo.Path, true), new Tree());
         using FileStream fileStreamImp = System.IO.File.OpenRead(impfilename);
         batchAction.Build(fileStreamImp);
         fileStreamImp.Close();
@@ -282,15 +276,13 @@ namespace KubeOps.SinaLib.Pull
 
         foreach (var component in allimages)
         {
-          string component2 = component;
-
           string image = containers.GetSubTree(component).GetElement("image");
           string version = containers.GetSubTree(component).GetElement("tag");
           Log.Debug1("pull", "from: " + image + ":" + version);
           int startIndex = image.IndexOf('/') + 1;
           string nimage = image.Substring(startIndex);
-          string image2 = registry + nimage;
-          Log.Debug1("pull", "rewrite to: " + image2 + ":" + version);
+          string newImage = registry + nimage;
+          Log.Debug1("pull", "rewrite to: " + newImage + ":" + version);
 
           Log.Debug1("sina", "Try to process docker image");
 
@@ -302,7 +294,7 @@ namespace KubeOps.SinaLib.Pull
             {
               // An empty or null value passes this check, so only non-empty values with characters
               // outside the allowed set stop the run here.
-              if (!IsSafeImageReference(image) || !IsSafeImageReference(image2) || !IsSafeImageReference(version))
+              if (!IsSafeImageReference(image) || !IsSafeImageReference(newImage) || !IsSafeImageReference(version))
               {
                 Log.Warning("pull", "Invalid image reference: " + image + ":" + version);
                 // Returning here leaves package.yaml unwritten and nothing repacked, although the
@@ -317,19 +309,19 @@ namespace KubeOps.SinaLib.Pull
                 string result = podmanManager.RunProcessString("podman", commandString);
                 Log.Debug1("sina", result);
 
-                commandString = "tag " + image + ":" + version + " " + image2 + ":" + version + "";
+                commandString = "tag " + image + ":" + version + " " + newImage + ":" + version + "";
                 Log.Debug1("sina", commandString);
                 result = podmanManager.RunProcessString("podman", commandString);
                 Log.Debug1("sina", result);
 
-                commandString = "push " + image2 + ":" + version;
+                commandString = "push " + newImage + ":" + version;
                 Log.Debug1("sina", commandString);
                 result = podmanManager.RunProcessString("podman", commandString);
                 Log.Debug1("sina", result);
 
                 // Both local tags are removed after the push so repeated runs do not keep every
                 // image on the host.
-                commandString = "rmi " + image2 + ":" + version;
+                commandString = "rmi " + newImage + ":" + version;
                 Log.Debug1("sina", commandString);
                 result = podmanManager.RunProcessString("podman", commandString);
                 Log.Debug1("sina", result);
@@ -360,7 +352,7 @@ namespace KubeOps.SinaLib.Pull
 
           // The descriptor is rewritten on every platform; off Linux the images are not copied, so
           // the new addresses must be filled some other way.
-          ifile.Tree.SetElement(new string[] { "includes", "containers", component2, "image" }, image2);
+          ifile.Tree.SetElement(new string[] { "includes", "containers", component, "image" }, newImage);
         }
 
         // Written once after all components, so a stop inside the loop discards every rewrite made
@@ -374,22 +366,22 @@ namespace KubeOps.SinaLib.Pull
           ITree files = ifile.Tree.GetSubTree("includes.files");
           //instead we get the keys thus properties, in this case the image
           IList<string> fileKeys = files.GetAllKeys();
-          Dictionary<string, string> dirs = new Dictionary<string, string>();
+          Dictionary<string, string> archiveFiles = new Dictionary<string, string>();
           foreach (var component in fileKeys)
           {
-            string dir = files.GetElement(component);
-            Log.Debug1("pull", "File to compress " + dir);
+            string fileName = files.GetElement(component);
+            Log.Debug1("pull", "File to compress " + fileName);
             Log.Debug1("pull", "---------------------------------------------");
             Log.Debug1("pull", "Workspace-Path: " + WorkspaceInfo.Path);
             Log.Debug1("pull", "---------------------------------------------");
             // Dictionary.Add throws on a duplicate, so the same file listed twice aborts repacking;
             // docs or logo equal to a listed file keep its one entry.
-            dirs.Add(dir, WorkspaceInfo.Path + Path.DirectorySeparatorChar + dir);
+            archiveFiles.Add(fileName, WorkspaceInfo.Path + Path.DirectorySeparatorChar + fileName);
           }
           var docs = ifile.Tree.GetElement("docs");
           if (docs != null)
           {
-            dirs[(string)docs] =
+            archiveFiles[(string)docs] =
               WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)ifile.Tree.GetElement("docs");
             Log.Debug1("pull", "File to compress " + docs);
           }
@@ -397,14 +389,14 @@ namespace KubeOps.SinaLib.Pull
           var logo = ifile.Tree.GetElement("logo");
           if (logo != null)
           {
-            dirs[(string)logo] =
+            archiveFiles[(string)logo] =
               WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)ifile.Tree.GetElement("logo");
             Log.Debug1("pull", "File to compress " + logo);
           }
 
           // The archive is built from the listed files plus docs and logo; it is written inside
           // the workspace and then copied over saveloc.
-          Tgz.Compress(WorkspaceInfo.Path + Path.DirectorySeparatorChar + "package.download", dirs);
+          Tgz.Compress(WorkspaceInfo.Path + Path.DirectorySeparatorChar + "package.download", archiveFiles);
 
           System.IO.File.Copy(Path.Combine(WorkspaceInfo.Path, "package.download"), saveloc, true);
         }

@@ -69,11 +69,8 @@ namespace KubeOps.SinaLib.PushLogic
                         if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                     }
                 
-                    IList<dynamic>? tasks = new List<dynamic>();
-                
                     foreach (String keyOnce in keysOnce)
                     {
-                        String key = keyOnce;
                         String imageValue = containers.GetSubTree(keyOnce).GetElement("image");
                         String tagValue = containers.GetSubTree(keyOnce).GetElement("tag");
                         
@@ -82,7 +79,7 @@ namespace KubeOps.SinaLib.PushLogic
                         imageValue = Registry + imageValue;
                         Log.Debug1("sina","rewrite to: " + imageValue);
 
-                        batchData.Tree.SetElement("import", "containers", key, "image", imageValue);
+                        batchData.Tree.SetElement("import", "containers", keyOnce, "image", imageValue);
                     }
                     batchData.Writer.Write(batchFilePath, batchData.Tree);
                 }
@@ -91,9 +88,9 @@ namespace KubeOps.SinaLib.PushLogic
                     new Mivavia.Project.BatchEngine.Action(PluginPath, new Mivavia.Workspace.Manager(workspaceInfo.Path),
                         new Mivavia.Fio.Tree());
                     
-                using var inAsm = File.OpenRead(batchFilePath);
-                action.Build(inAsm);
-                inAsm.Close();
+                using var batchFileStream = File.OpenRead(batchFilePath);
+                action.Build(batchFileStream);
+                batchFileStream.Close();
                         
                 //replace installation.batch in workspace
                 File.Copy(workspaceInfo.Path + "/installation.batch", 
@@ -135,13 +132,10 @@ namespace KubeOps.SinaLib.PushLogic
                     if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                 }
                 
-                IList<dynamic>? tasks = new List<dynamic>();
-                
                 var podmanManager = new PodmanManager();
                 
                 foreach (String keyOnce in keysOnce)
                 {
-                    String key = keyOnce;
                     String imageValue = containers.GetSubTree(keyOnce).GetElement("image");
                     String tagValue = containers.GetSubTree(keyOnce).GetElement("tag");
                     
@@ -192,7 +186,7 @@ namespace KubeOps.SinaLib.PushLogic
                     //retag package.yaml image entries
                     Log.Debug1("sina","rewrite to: " + imageValue);
 
-                   pushData.Tree.SetElement("includes", "containers", key, "image", newImageValue);
+                   pushData.Tree.SetElement("includes", "containers", keyOnce, "image", newImageValue);
                 }
                 pushData.Writer.Write(pushPackage, pushData.Tree);
             }
@@ -289,11 +283,8 @@ namespace KubeOps.SinaLib.PushLogic
                     if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                 }
                 
-                IList<dynamic>? tasks = new List<dynamic>();
-
                 foreach (String keyOnce in keysOnce)
                 {
-                    String key = keyOnce;
                     String imageValue = containers.GetSubTree(keyOnce).GetElement("image");
                     String tagValue = containers.GetSubTree(keyOnce).GetElement("tag");
                     
@@ -352,7 +343,7 @@ namespace KubeOps.SinaLib.PushLogic
                     //retag package.yaml image entries
                     Log.Debug1("sina","rewrite to: " + imageValue);
 
-                   pushData.Tree.SetElement("includes", "containers", key, "image", newImageValue);
+                   pushData.Tree.SetElement("includes", "containers", keyOnce, "image", newImageValue);
                 }
                 pushData.Writer.Write(pushPackage, pushData.Tree);
             }
@@ -446,11 +437,8 @@ namespace KubeOps.SinaLib.PushLogic
                             if (!keysOnce.Contains(keyOnce)) keysOnce.Add(keyOnce);
                         }
                     
-                        IList<dynamic>? tasks = new List<dynamic>();
-                    
                         foreach (String keyOnce in keysOnce)
                         {
-                            String key = keyOnce;
                             String imageValue = containers.GetSubTree(keyOnce).GetElement("image");
                             String tagValue = containers.GetSubTree(keyOnce).GetElement("tag");
                             
@@ -459,7 +447,7 @@ namespace KubeOps.SinaLib.PushLogic
                             imageValue = Registry + imageValue;
                             Log.Debug1("sina","rewrite to: " + imageValue);
 
-                            batchData.Tree.SetElement("import", "containers", key, "image", imageValue);
+                            batchData.Tree.SetElement("import", "containers", keyOnce, "image", imageValue);
                 
                         }
                         batchData.Writer.Write(batchFilePath, batchData.Tree);
@@ -470,9 +458,9 @@ namespace KubeOps.SinaLib.PushLogic
                         new Mivavia.Project.BatchEngine.Action(PluginPath, new Mivavia.Workspace.Manager(workspaceInfo.Path),
                             new Mivavia.Fio.Tree());
 
-                    using var inAsm = File.OpenRead(batchFilePath);
-                    action.Build(inAsm);
-                    inAsm.Close();
+                    using var batchFileStream = File.OpenRead(batchFilePath);
+                    action.Build(batchFileStream);
+                    batchFileStream.Close();
 
                     //replace the batch package in workspace
                     File.Copy(workspaceInfo.Path + "/" + batchType, 

@@ -13,7 +13,7 @@ namespace KubeOps.SinaLib
     /// <summary>
     /// Each method runs the install step for one package apiversion; the caller picks which one.
     /// </summary>
-    class install
+    class Install
     {
         /// <summary>
         /// For v2 packages: when the package has includes, an installation.batch is first built
@@ -27,7 +27,6 @@ namespace KubeOps.SinaLib
             // into WorkspaceInfoPath.
             Info BatchEngineWorkspace = workspaceManager.Create("batchv1");
 
-            string BatchTransformPath = Path.Combine(WorkspaceInfoPath, "package.yaml");
             ITree Batch = new Tree();
             Batch.SetElement("apiversion", "mivavia/kubeops/batchengine/batch/v1");
             Batch.SetElement("name", "installation");
@@ -89,16 +88,16 @@ namespace KubeOps.SinaLib
                 // The package's installation.tasks list becomes the batch's run sequence
                 // unchanged.
                 Batch.SetList("run", InstallationTree.GetList("tasks"));
-                IFile TMP_FILE_Tree = new Mivavia.Fio.File();
-                TMP_FILE_Tree.Writer.Write(BatchEngineWorkspace.Path + "/batch.yaml", Batch);
+                IFile batchFile = new Mivavia.Fio.File();
+                batchFile.Writer.Write(BatchEngineWorkspace.Path + "/batch.yaml", Batch);
 
-                Action booleanAction = new Action(PluginPath, new Manager(BatchEngineWorkspace.Path, true), new Tree());
+                Action buildAction = new Action(PluginPath, new Manager(BatchEngineWorkspace.Path, true), new Tree());
 
-                FileStream BatchFileStreamTMP = File.OpenRead(BatchEngineWorkspace.Path + "/batch.yaml");
+                FileStream batchStream = File.OpenRead(BatchEngineWorkspace.Path + "/batch.yaml");
                 // Build turns batch.yaml into installation.batch within the sub-workspace; the
                 // stream is closed before the copy.
-                booleanAction.Build(BatchFileStreamTMP);
-                BatchFileStreamTMP.Close();
+                buildAction.Build(batchStream);
+                batchStream.Close();
 
                 //kopiere das Batchfile ins workspace richtig
                 File.Copy(BatchEngineWorkspace.Path + "/" + "installation.batch", BatchEngineWorkspace.Path + "/../" + "installation.batch");
@@ -107,12 +106,9 @@ namespace KubeOps.SinaLib
             // Unlike v3 and v4, no namespace is passed to the engine here.
             Tree InstallationTreeRes = new Tree();
             InstallationTreeRes.SetElement("abspluginpath", PluginPath);
-            string wpFull = WorkspaceInfoPath + '/';
-            InstallationTreeRes.SetElement("absworkingpath", wpFull);
-            string configpath = SinaPath;
-            InstallationTreeRes.SetElement("absconfigpath", configpath);
-            string configfilepath = Path.Combine(SinaPath, "config.yaml");
-            InstallationTreeRes.SetElement("absconfigfilepath", configfilepath);
+            InstallationTreeRes.SetElement("absworkingpath", WorkspaceInfoPath + '/');
+            InstallationTreeRes.SetElement("absconfigpath", SinaPath);
+            InstallationTreeRes.SetElement("absconfigfilepath", Path.Combine(SinaPath, "config.yaml"));
 
             Action packageInstallAction = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), InstallationTreeRes);
             packageInstallAction.Run(File.OpenRead(WorkspaceInfoPath + "/installation.batch"), ListFilestream, WorkspaceInfoPath);
@@ -124,24 +120,18 @@ namespace KubeOps.SinaLib
         /// </summary>
         public void APIV3(string WorkspaceInfoPath, ITree PackageTree, string PluginPath, string SinaPath, List<FileStream> ListFilestream, string Deploymentname)
         {
-            string packagePath = WorkspaceInfoPath + "/package.yaml";
-            string BatchPath = WorkspaceInfoPath + "/installation.batch";
-
             Tree tr = new Tree();
 
-            string p = PluginPath;
-            tr.SetElement("abspluginpath", p);
-            string wp = WorkspaceInfoPath + '/';
-            tr.SetElement("absworkingpath", wp);
+            tr.SetElement("abspluginpath", PluginPath);
+            tr.SetElement("absworkingpath", WorkspaceInfoPath + '/');
             tr.SetElement("absconfigpath", SinaPath);
-            string cp = Path.Combine(@SinaPath, "config.yaml");
-            tr.SetElement("absconfigfilepath", cp);
+            tr.SetElement("absconfigfilepath", Path.Combine(SinaPath, "config.yaml"));
 
 
             ITree BatchEngineTree = PackageTree.GetSubTree("installation.batchengine");
-            string batchFileName = (string)BatchEngineTree.GetElement("file");
-            Action booleanAction = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), tr);
-            booleanAction.Run(File.OpenRead(WorkspaceInfoPath + '/' + batchFileName), ListFilestream, WorkspaceInfoPath);
+            string batchFileName = BatchEngineTree.GetElement("file");
+            Action action = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), tr);
+            action.Run(File.OpenRead(WorkspaceInfoPath + '/' + batchFileName), ListFilestream, WorkspaceInfoPath);
         }
 
         /// <summary>
@@ -149,22 +139,17 @@ namespace KubeOps.SinaLib
         /// </summary>
         public void APIV4(string WorkspaceInfoPath, ITree PackageTree, string PluginPath, string SinaPath, List<FileStream> ListFilestream, string nameSpace, string Deploymentname)
         {
-            string packagePath = WorkspaceInfoPath + "/package.yaml";
-            string BatchPath = WorkspaceInfoPath + "/installation.batch";
-
             Tree tr = new Tree();
             tr.SetElement("abspluginpath", PluginPath);
-            string wp = WorkspaceInfoPath + '/';
-            tr.SetElement("absworkingpath", wp);
+            tr.SetElement("absworkingpath", WorkspaceInfoPath + '/');
             tr.SetElement("absconfigpath", SinaPath);
-            string cp = Path.Combine(@SinaPath, "config.yaml");
-            tr.SetElement("absconfigfilepath", cp);
+            tr.SetElement("absconfigfilepath", Path.Combine(SinaPath, "config.yaml"));
             tr.SetElement("namespace", nameSpace);
 
             ITree BatchEngineTree = PackageTree.GetSubTree("installation.batchengine");
-            string batchFileName = (string)BatchEngineTree.GetElement("file");
-            Action booleanAction = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), tr);
-            booleanAction.Run(File.OpenRead(WorkspaceInfoPath + '/' + batchFileName), ListFilestream, WorkspaceInfoPath);
+            string batchFileName = BatchEngineTree.GetElement("file");
+            Action action = new Action(PluginPath, new Manager(WorkspaceInfoPath, true), tr);
+            action.Run(File.OpenRead(WorkspaceInfoPath + '/' + batchFileName), ListFilestream, WorkspaceInfoPath);
         }
     }
 }
