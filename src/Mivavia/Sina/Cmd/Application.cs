@@ -139,10 +139,10 @@ namespace Mivavia.Sina.Cmd
 
             // The "default" key must exist in the logging map; both branches above are expected to
             // provide it.
-            log.SetLogLevel("default", (LoggingLevel) (ushort) config.GetLogging()["default"]);
+            log.SetLogLevel("default", (LoggingLevel) config.GetLogging()["default"]);
             log.Debug1("sina", $"config SpecHub: {config.GetHub().AbsoluteUri}");
             log.Debug1("sina", $"config SpecHousekeeping: {config.GetHousekeeping().ToString()}");
-            log.Debug1("sina", $"config SpecLogging: {((LoggingLevel) (ushort) config.GetLogging()["default"])}");
+            log.Debug1("sina", $"config SpecLogging: {((LoggingLevel) config.GetLogging()["default"])}");
             log.Debug1("sina", $"config SpecPlugins: {config.GetPlugins().FullName}");
             log.Debug1("sina", $"config SpecWorkspace: {config.GetWorkspace().FullName}");
 

@@ -35,7 +35,7 @@ namespace Mivavia.Sina.Cmd
                 try
                 {
                     SinaLib sinaLib = Application.CreateSinaLib(_config);
-                    ITree res = sinaLib.Create(System.IO.Directory.GetCurrentDirectory());
+                    sinaLib.Create(System.IO.Directory.GetCurrentDirectory());
                 }
                 catch (Exception ex)
                 {
