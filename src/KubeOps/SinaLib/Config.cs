@@ -56,8 +56,8 @@ namespace KubeOps.SinaLib
             // holds.
             WorkspacePath = "/tmp/sina/process/";
             logging = new Dictionary<string, int>();
-            // The key "default" with level 4 is the only entry the defaults provide.
-            logging.Add("default", 4);
+            // The key "default" with level Info is the only entry the defaults provide.
+            logging.Add("default", (int) Mivavia.Logging.LoggingLevel.Info);
             LoggingLevel = "info";
             Housekeeping = false;
         }
